@@ -52,6 +52,15 @@ namespace Obvirio.Telvivex.DA
             CreateRemote = 0x2,
             UpdateRemote = 0x4,
             DeleteRemote = 0x8,
+            Insert = UpdateLocal, CreateLocalItem = UpdateLocal,
+            Create = CreateRemote,
+            Update = UpdateRemote, UpdateRemoteItem = UpdateRemote,
+            Delete = DeleteRemote, DeleteRemoteItem = DeleteRemote,
+            /// <summary>
+            /// Fetch the server copy. A bit of its own: the downsync sweep marks every item still
+            /// flagged with it deleted.
+            /// </summary>
+            Download = 0x10,
         }
 
 		/// <summary>
@@ -98,7 +107,11 @@ namespace Obvirio.Telvivex.DA
             /// so the groups can be masked apart.
             /// </summary>
             UpsyncFailed    = 0x01000000,
-            DownsyncFailed  = 0x02000000
+            DownsyncFailed  = 0x02000000,
+            MissingItem = ItemMissing, Deleted = ItemDeleted, DownsyncFailure = DownsyncFailed,
+            DataConflict = ConflictingData, VersionConflict = OptimisticFail, Conflicts = DataConflictMask,
+            CannotAdd = ItemMissing | ItemDeleted,
+            CannotUpdate = ItemMissing | ItemDeleted | MissingMasterDataItem
 		}
 
 		/// <summary>

@@ -12,7 +12,9 @@ namespace Obvirio.Telvivex.DA
 		{
 			NotConnected = 0,
 			Connected = 1,
-			Disabled = 2
+			Disabled = 2,
+			NotLinked = NotConnected, Unconnected = NotConnected,
+			Enabled = Connected, PrimaryLinked = Connected, Active = Connected
 		}
 
         #region implementation

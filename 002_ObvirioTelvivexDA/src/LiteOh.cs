@@ -86,14 +86,17 @@ namespace Obvirio.Telvivex.DA
         {
             if (Monitor.TryEnter(lock_ambientTransaction, TransactionLockTimeout))
             {
+                // Checked before the finally below, which would release the outer transaction.
+                if (ambientTransaction != null)
+                {
+                    Monitor.Exit(lock_ambientTransaction);
+                    throw new LiteOhException("Ambient transactions are not re-entrant");
+                }
                 try
                 {
                     // Cleared on entry so that a flag left by an earlier timed-out caller is not
                     // reported against this transaction.
                     deadlockThisTransaction = false;
-
-                    if (ambientTransaction != null)
-                        throw new LiteOhException("Ambient transactions are not re-entrant");
 
                     ambientTransaction = new LiteOhTransaction(
                         Connection.BeginTransaction(),

@@ -21,6 +21,11 @@ namespace Obvirio.Telvivex.DA
             values[colName] = value;
         }
 
+        public T GetProp<T>(String colName)
+        {
+            return GetProp(colName, default(T));
+        }
+
         public T GetProp<T>(String colName, T defaultValue)
         {
             object v;

@@ -29,6 +29,7 @@ namespace Obvirio.Telvivex.DA
             /// parent to get the library items.
             /// </summary>
             RefreshAllMaterializedItems = 0x1,
+            ForceRewrite = RefreshAllMaterializedItems,
         }
 		public ParentSource()
 		{

@@ -5,9 +5,7 @@ namespace Obvirio.Telvivex.DA
 	public class SpUser : ObjectBase
 	{
 		public long UserId {
-			// The value is read as int even though the property is long and Load stores a long, so
-			// this depends on how GetProp converts the stored value.
-			get { return GetProp<int> ("sp_user_id", 0); }
+			get { return GetProp<long> ("sp_user_id", 0); }
 			set { SetProp ("sp_user_id", value); }
 		}
 		public string DisplayName {

@@ -258,6 +258,10 @@ namespace Obvirio.Telvivex.DA
     }
 
 
+    public interface ILiteAccess
+    {
+    }
+
     /// <summary>
     /// Typed CRUD contract; every call takes the LiteOh connection explicitly instead of holding
     /// one.

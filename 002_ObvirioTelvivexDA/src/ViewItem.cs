@@ -31,6 +31,7 @@ namespace Obvirio.Telvivex.DA {
       CreatedFromEvidence = 2,
       CreatedFromRemote = 4,
       AssignedToOther = 8,
+      Created = CreatedLocally,
     };
 
     public long ParentId {
