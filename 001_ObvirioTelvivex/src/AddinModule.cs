@@ -25,6 +25,7 @@ using Obvirio.Telvivex.DA;
 using Obvirio.Telvivex.Config;
 using System.Reflection;
 using Obvirio.Telvivex.UI.Wizards;
+using SourceSelector = Obvirio.Telvivex.UI.SourceSelector;
 using System.Data;
 
 
@@ -761,7 +762,7 @@ namespace Obvirio.Telvivex {
 
         private Support_Office.CommandBarControl FindControlByTag(Support_Office.CommandBar bar, string controlTag) {
             object missing = Missing.Value;
-            return bar.FindControl(Support_Office.MsoControlType.msoControlButton, missing, AddinModule.AddSourceTag, missing, missing);
+            return bar.FindControl(Support_Office.MsoControlType.msoControlButton, missing, controlTag, missing, missing);
         }
 
         private void InitFolderContextMenu(Outlook.Folder folder, Support_Office.CommandBar cmdBar) {
@@ -1133,7 +1134,7 @@ namespace Obvirio.Telvivex {
             this.AtxP.AtomicTx(atx => {
                 foreach(var ibf in itemByFolders) {
                     var fid = ibf.Key;
-                    using(var w_folder = OutlookFX.GetFolder(this.Session, fid)) {
+                    using(var w_folder = OutlookFX.GetFolder(this.Session, fid, null)) {
                         var folder = w_folder.RCW;
                         // Items in folders without a controller are skipped and are missing from
                         // the result. A failure on one item is logged and the rest continue.

@@ -15,11 +15,8 @@ using Obvirio.Telvivex.Util;
 using Obvirio.Telvivex.DA;
 using System.Text.RegularExpressions;
 using System.Collections;
-using Obvirio.Telvivex.Schema;
 using System.Windows.Forms.VisualStyles;
-using Telerik.WinControls.Layouts;
 using Telerik.WinControls;
-using Telerik.WinControls.Keyboard;
 
 namespace Obvirio.Telvivex
 {
@@ -78,6 +75,64 @@ namespace Obvirio.Telvivex
       public const string State = "\x01state";
     }
     private DataTable backing;
+    private Outlook.Items outlookItems;
+    private List<SourceController> hookedSources;
+
+    /// <summary>
+    /// Binds the folder's items to the grid with the schema of the folder's first source, hooks
+    /// the grid, the controllers and the folder's item changes, then loads the rows.
+    /// </summary>
+    public FolderGridSource(RadGridView view, FolderController fc)
+    {
+      this.Log = LogManager.Create(typeof(FolderGridSource));
+      this.ModelAccess = new ModelAccess();
+      this.parseUtils = new ParseUtils();
+      this.view = view;
+      this.fc = fc;
+      this.backing = new DataTable();
+      this.updatedOutlookIds = new Queue<OutlookId>();
+      this.updatedDataItemIds = new Queue<long>();
+      this.modifiedRows = new HashSet<int>();
+      this.itemIdFilter = new List<string>();
+      this.sourceIdFilter = new List<Guid>();
+      this.standardTaskCols = new List<StandardColumn> {
+        new StandardColumn { Title = "Subject", DataType = typeof(string), Property = Props.PrSubject },
+        new StandardColumn { Title = "Due Date", DataType = typeof(DateTime), Property = Props.PidLidTaskEndDate, FormatString = "{0:d}" },
+        categoryColumn };
+      this.standardContactCols = new List<StandardColumn> {
+        new StandardColumn { Title = "First Name", DataType = typeof(string), Property = Props.PrGivenName },
+        new StandardColumn { Title = "Last Name", DataType = typeof(string), Property = Props.PrSurName },
+        new StandardColumn { Title = "Company", DataType = typeof(string), Property = Props.PrCompanyName },
+        new StandardColumn { Title = "E-mail", DataType = typeof(string), Property = Props.PidLidEmail1EmailAddress },
+        categoryColumn };
+
+      using (var folder = OutlookFX.GetFolder(Session, fc.FolderId))
+      {
+        this.itemType = folder.RCW.DefaultItemType;
+        this.outlookItems = folder.RCW.Items;
+      }
+      this.outlookItems.ItemChange += outlookItems_ItemChange;
+
+      this.hookedSources = ControllerManager.SourceControllersFor(fc).ToList();
+      this.schema = AtxP.AtomicTx<RemoteSchema>(atx => hookedSources.Any() ? hookedSources.First().GetRemoteSchema(atx) : new RemoteSchema());
+      foreach (var sc in hookedSources)
+      {
+        sc.SchemaChanged += this.sc_SchemaChanged;
+        sc.ItemsChanged += this.sc_ItemsChanged;
+      }
+      ControllerManager.MappingChanged += cm_MappingChanged;
+
+      view.DataSource = backing;
+      view.QueryContinueDrag += view_QueryContinueDrag;
+      view.GroupByChanged += view_GroupByChanged;
+      view.CellEndEdit += view_CellEndEdit;
+      view.CreateCell += view_CreateCell;
+      view.CustomFiltering += view_CustomFiltering;
+      view.CellValueChanged += view_CellValueChanged;
+      view.RowValidated += view_RowValidated;
+
+      LoadData();
+    }
 
     private void view_QueryContinueDrag(object sender, QueryContinueDragEventArgs e)
     {
@@ -469,6 +524,16 @@ namespace Obvirio.Telvivex
       // Check to see if Dispose has already been called.
       if (!this.disposed)
       {
+        if (disposing)
+        {
+          outlookItems.ItemChange -= outlookItems_ItemChange;
+          ControllerManager.MappingChanged -= cm_MappingChanged;
+          foreach (var sc in hookedSources)
+          {
+            sc.SchemaChanged -= this.sc_SchemaChanged;
+            sc.ItemsChanged -= this.sc_ItemsChanged;
+          }
+        }
         // Note disposing has been done.
         disposed = true;
       }

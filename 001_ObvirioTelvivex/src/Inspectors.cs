@@ -4,6 +4,7 @@ using Obvirio.Telvivex.OutlookSupport;
 using Microsoft.Office.Interop.Outlook;
 using System.Runtime.InteropServices;
 using Obvirio.Telvivex.Util;
+using Exception = System.Exception;
 
 namespace Obvirio.Telvivex
 {
@@ -106,7 +107,7 @@ namespace Obvirio.Telvivex
             }
 
             // No marker means this inspector was never added here.
-            var marker = Marshal.GetComObjectData(inspector, RCWContextDataKey);
+            var marker = Marshal.IsComObject(inspector) ? Marshal.GetComObjectData(inspector, RCWContextDataKey) : GetPlainMarker(inspector);
 
             if (marker != null)
             {
@@ -128,7 +129,7 @@ namespace Obvirio.Telvivex
         {
             // A fresh list is built instead of removing in place, so a loop over the old list is
             // not disturbed. The marker stays attached to the wrapper.
-            var marker = Marshal.GetComObjectData(inspector, RCWContextDataKey);
+            var marker = Marshal.IsComObject(inspector) ? Marshal.GetComObjectData(inspector, RCWContextDataKey) : GetPlainMarker(inspector);
 
             if (marker == null)
             {
@@ -173,7 +174,10 @@ namespace Obvirio.Telvivex
 
             // The marker is attached and the context listed before OnContextCreated, so the
             // context can be found from inside that call; the close event is bound last.
-            Marshal.SetComObjectData(inspector, RCWContextDataKey, marker);
+            if (Marshal.IsComObject(inspector))
+                Marshal.SetComObjectData(inspector, RCWContextDataKey, marker);
+            else
+                SetPlainMarker(inspector, marker);
             
             this.contexts.Add(new KeyValuePair<Marker, IInspectorContext>(marker, context));
             context.OnContextCreated(inspector);

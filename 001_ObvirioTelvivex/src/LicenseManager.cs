@@ -8,6 +8,7 @@ using InteractiveStudios.QlmLicenseLib;
 using Obvirio.Telvivex.UI;
 using Obvirio.Telvivex.Util;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 
 
 namespace Obvirio.Telvivex

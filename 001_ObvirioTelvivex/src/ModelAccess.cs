@@ -479,7 +479,7 @@ SELECT DV.dvItemId AS ID
             atx.PreferCommit();
         }
 
-        public void UpdateData(IAtomicTx atx, SourceController sc, ViewItem vi, DataItem da, IDictionary<string,string> localData, string attachmentData)
+        public void UpdateData(IAtomicTx atx, SourceController sc, ViewItem vi, DataItem da, IDictionary<string,string> localData, string attachmentData = null)
         {
             if (vi == null)
                 throw new ArgumentNullException("vi");
@@ -501,7 +501,8 @@ SELECT DV.dvItemId AS ID
                 da.Actions &= ~DataItem.ActionFlags.Update;
             }
 
-            da.AttUpsyncData = attachmentData;
+            // Without attachment data the pending attachment changes are kept.
+            da.AttUpsyncData = attachmentData ?? da.AttUpsyncData;
             atx.Oh.Update(da);
             // sc is notified only after a successful commit, so a rolled-back transaction never
             // marks the item as updated.
@@ -560,11 +561,11 @@ SELECT DV.dvItemId AS ID
                 }else if (recurrence.ExceptionDate == null || recurrence.ExceptionDate.Value != exday)
                 {
                     throw new ModelException("Different exception date");
-                }else if (recurrence.RemoteItemId == 0) {
-                    recurrence.RemoteItemId = remoteId ?? 0;
+                }else if (remoteId.HasValue && recurrence.RemoteItemId == 0) {
+                    recurrence.RemoteItemId = remoteId.Value;
                     atx.Oh.Update(recurrence);
                     atx.PreferCommit();
-                }else if (recurrence.RemoteItemId != remoteId) {
+                }else if (remoteId.HasValue && recurrence.RemoteItemId != remoteId) {
                     throw new ModelException("Remote ID for item changed");
                 }
             }else {
@@ -711,7 +712,7 @@ SELECT DV.dvItemId AS ID
         }
 
         public ViewItem EnsureViewItem(IAtomicTx atx, Folder folder,
-            IOutlookItem item, IEnumerable<SourceController> autoAttachSources)
+            IOutlookItem item, IEnumerable<SourceController> autoAttachSources = null)
         {
             if (folder == null)
                 throw new ArgumentNullException("folder");

@@ -443,6 +443,24 @@ namespace Obvirio.Telvivex
 			this.FormItem = formItem;
 		}
 
+		/// <summary>
+		/// Hooks the item's saves and loads the sources it is (or will be) linked to.
+		/// </summary>
+		public override void OnContextCreated(Office.Inspector inspector)
+		{
+			base.OnContextCreated(inspector);
+			this.lInitialModificationTime = Item.LastModifiedTime;
+			Item.Write += item_Write;
+			LoadTargetSources();
+		}
+
+		public override void OnContextClosed(Office.Inspector inspector)
+		{
+			if (Item != null)
+				Item.Write -= item_Write;
+			base.OnContextClosed(inspector);
+		}
+
 		////////////////////////////////////////////////////////////
 
 		[Obsolete]

@@ -4,6 +4,7 @@ using Obvirio.Telvivex.DA;
 using System.Collections.Generic;
 using Obvirio.Telvivex.OutlookSupport;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using Obvirio.Telvivex.Util;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.Component;
@@ -41,7 +42,7 @@ namespace Obvirio.Telvivex
 
         ISyncContext OutlookContext { get { return AddinModule.Active.OutlookContext; } }
 
-        Application OutlookApp { get { return AddinModule.Active.OutlookApp; } }
+        Microsoft.Office.Interop.Outlook.Application OutlookApp { get { return AddinModule.Active.OutlookApp; } }
 
         #region IAtomicTxProvider implementation
 
@@ -313,8 +314,11 @@ namespace Obvirio.Telvivex
             {
                 credentialsDialog.Message = windowMessageDisplayBaseUri;
             }
-            var parent = new OutlookWin32Window(OutlookApp.ActiveWindow());
-            var credsOutcome = credentialsDialog.ShowDialog(parent.Handle);
+            // Finding the owner window needs user32; without it the dialog opens unowned.
+            var parentHandle = IntPtr.Zero;
+            try { parentHandle = new OutlookWin32Window(OutlookApp.ActiveWindow()).Handle; }
+            catch (Exception ex) { Log.Warning("No owner window for the credentials dialog", ex); }
+            var credsOutcome = credentialsDialog.ShowDialog(parentHandle);
 
             if (credsOutcome == DialogResult.OK)
             {

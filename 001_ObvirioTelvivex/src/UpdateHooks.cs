@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obvirio.Telvivex.DA;
-using Obvirio.Telvivex.DA.SchemaUpdater;
+using static Obvirio.Telvivex.DA.SchemaUpdater;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.Util;
 using PetaPoco;

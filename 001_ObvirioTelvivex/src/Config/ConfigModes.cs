@@ -37,6 +37,8 @@ namespace Obvirio.Telvivex.Config
     [Flags]
     enum SettingMask
     {
+        None = 0x0000,
+        Unknown = None,
         Folder = 0x0001,
         Source = 0x0002,
         FolderSource = 0x0004,

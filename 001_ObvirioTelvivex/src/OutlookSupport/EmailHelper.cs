@@ -29,15 +29,15 @@ namespace Obvirio.Telvivex.OutlookSupport
         /// </summary>
         /// <param name="template">An email title/header and body text to use</param>
         /// <returns>A new email</returns>
-        public ComUtil.Wrapper<MailItem> CreateEmail(EmailTemplate template)
+        public ComUtil.Wrapper<Microsoft.Office.Interop.Outlook.MailItem> CreateEmail(EmailTemplate template)
         {
-            MailItem item = null;
+            Microsoft.Office.Interop.Outlook.MailItem item = null;
             try
             {
                 var tr = new TextReplacer();
                 var replacements = template.Replacements ?? new Dictionary<string, object>();
 
-                item = (MailItem)OutlookApp.CreateItem(OlItemType.olMailItem);
+                item = (Microsoft.Office.Interop.Outlook.MailItem)OutlookApp.CreateItem(OlItemType.olMailItem);
                 item.Subject = tr.Replace(template.Header ?? "", replacements);
                 item.HTMLBody = tr.Replace(template.HtmlBody ?? "", replacements);
 

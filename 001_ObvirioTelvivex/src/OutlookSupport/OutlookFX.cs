@@ -467,13 +467,13 @@ namespace Obvirio.Telvivex.OutlookSupport
                                         // wonky. Re creating.
                                         return new RDOItemWrapper(
                                             parent, exception, r,
-                                            createExceptionItemIfNotExists: true);
+                                            isException: true);
                                     }
                                     else
                                     {
                                         return new RDOItemWrapper(
                                             parent, null, r,
-                                            createExceptionItemIfNotExists: true);
+                                            isException: true);
                                     }
                                 }
 
@@ -492,7 +492,7 @@ namespace Obvirio.Telvivex.OutlookSupport
                     if (exception != null)
                         return new RDOItemWrapper(
                             parent, exception, null,
-                            createExceptionItemIfNotExists: true);
+                            isException: true);
                     else
                         throw new Exception("could not find exception item or entry");
                 }

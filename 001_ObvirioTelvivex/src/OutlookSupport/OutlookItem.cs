@@ -1,6 +1,7 @@
 using System;
 using Obvirio.Telvivex.Util;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 using Outlook = Microsoft.Office.Interop.Outlook;

@@ -25,6 +25,10 @@ namespace Obvirio.Telvivex.OutlookSupport {
             }
         }
 
+        public OutlookRecId(byte[] recordKey)
+            : this(recordKey, null, null) {
+        }
+
         public OutlookRecId(byte[] recordKey, DateTime? utcExceptionDate)
             : this(recordKey, null, utcExceptionDate) {
         }

@@ -3,6 +3,7 @@ using Microsoft.Office.Interop.Outlook;
 using System.ComponentModel;
 using Obvirio.Telvivex.Util;
 using System.Diagnostics;
+using Exception = System.Exception;
 
 namespace Obvirio.Telvivex.OutlookSupport
 {

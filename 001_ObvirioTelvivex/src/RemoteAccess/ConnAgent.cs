@@ -41,6 +41,7 @@ namespace Obvirio.Telvivex.RemoteAccess
             public enum AuthTypes
             {
                 Unknown = 0,
+                None = Unknown,
                 Basic = 1,
                 Digest = 2,
                 NTLM = 4,
@@ -130,7 +131,7 @@ namespace Obvirio.Telvivex.RemoteAccess
                         // Each request gets a fresh container, filled from the cached cookies for
                         // this URI.
                         http.CookieContainer = new CookieContainer();
-                        foreach (var cookie in cache.Cookies)
+                        foreach (Cookie cookie in cache.Cookies)
                             http.CookieContainer.Add(resource.Uri, cookie);
                     }
                     if (cache.Credentials != null)

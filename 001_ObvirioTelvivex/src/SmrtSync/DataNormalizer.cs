@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Obvirio.Telvivex.Schema.SP;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using Obvirio.Telvivex.Util;
 
 namespace Obvirio.Telvivex.SmrtSync

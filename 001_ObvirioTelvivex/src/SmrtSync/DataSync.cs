@@ -396,7 +396,7 @@ AND (DA.issues & @issueFlags) = 0";
             }
             else if (task == SAPT.UpdateTask.Update)
             {
-                // On success, the uploaded local values become the baseline, any earlier conflict
+                // On success, the uploaded local values are merged into the baseline, any earlier conflict
                 // marks are cleared, and the version the server returned is stored.
                 if (!result.Status.HasError)
                 {
@@ -405,7 +405,8 @@ AND (DA.issues & @issueFlags) = 0";
                     da.Actions &= ~ODT.DataItem.ActionFlags.Update;
                     da.Issues &= ~ODT.DataItem.IssueFlags.Conflicts;
                     da.RemoteVersion = result.Version;
-                    da.RemoteData = da.LocalData;
+                    da.RemoteData = SourceController.SerializeData(atx, Util.DictionaryHelper.MergeLeft(
+                        SourceController.DeserializeData(da.RemoteData), SourceController.DeserializeData(da.LocalData)));
                     da.LocalData = null;
                     da.LastUpsyncAt = syncTime;
                     atx.Oh.Update(da);

@@ -5,10 +5,9 @@ using System.Collections.Generic;
 using System.Text;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using Obvirio.Telvivex.Config;
-using Obvirio.Telvivex.Service;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.Schema.SP;
-using Obvirio.Telvivex.Schema.SP.ItemSchema;
+using Choice = Obvirio.Telvivex.Schema.SP.ItemSchema.Choice;
 using Obvirio.Telvivex.Util;
 using Obvirio.Telvivex.DA;
 
@@ -119,7 +118,7 @@ namespace Obvirio.Telvivex.SmrtSync
           get { return _folderPath; }
         }
 
-        private OutlookId _folderId = null;
+        private OutlookId _folderId;
         public OutlookId FolderId
         {
           get { return _folderId;  }
@@ -349,7 +348,7 @@ SELECT VI.viewItemId AS ID
                 // Keyed with a content comparer because record keys are byte arrays, and reference
                 // equality would never match two separate arrays.
                 var materializedDict = materializedRows
-                            .ToDictionary<ScanHelper.SyncRow, byte[]>(
+                            .ToDictionary(
                                 ma => ma.RecordKey, ma => ma, byteArrayComparer);
 
                 // Correct models where we have a VI with valid assoc but we
@@ -1590,7 +1589,7 @@ SELECT DA.dataItemId as ID
             {
                 RecordKey = vi.RecordKey
             };
-            if ((vi.SyncInfo & ViewItem.SyncInfos.CreatedLocally) != 0)
+            if ((vi.SyncInfo & ViewItem.SyncInfoFlags.CreatedLocally) != 0)
             {
                 localLink.ItemFlags
                         |= ItemEvidence.LocalLink.LocalLinkFlags.CreatedLocally;

@@ -11,7 +11,7 @@ using Obvirio.Telvivex.Util;
 using System.Linq;
 using Obvirio.Telvivex.OutlookSupport;
 using Redemption;
-using Obvirio.Telvivex.OutlookSupport.Props;
+using static Obvirio.Telvivex.OutlookSupport.Props;
 using System.IO;
 
 

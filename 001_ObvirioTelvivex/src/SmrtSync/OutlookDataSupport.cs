@@ -93,7 +93,7 @@ namespace Obvirio.Telvivex.SmrtSync
 		{
 			// This is the inverse of NormalizePercent. A value of 45 is sent as 0.45 in the form
 			// produced by DecimalToFixed.
-			return parseUtils.DecimalToFixed(new decimal(percent) / new decimal(100), -1) ?? "";
+			return parseUtils.DecimalToFixed(new decimal(percent) / new decimal(100), -1, false) ?? "";
 		}
 
 		[Obsolete("Not good, not here.")]
@@ -502,9 +502,9 @@ namespace Obvirio.Telvivex.SmrtSync
 			}
 		}
 
-		ComUtil.Wrapper<ContactItem> GetDummyContactItem()
+		ComUtil.Wrapper<Microsoft.Office.Interop.Outlook.ContactItem> GetDummyContactItem()
 		{
-			return ComUtil.Transient((ContactItem)OutlookApp.CreateItem(OlItemType.olContactItem));
+			return ComUtil.Transient((Microsoft.Office.Interop.Outlook.ContactItem)OutlookApp.CreateItem(OlItemType.olContactItem));
 		}
 
 		private void ApplyContactData(RDOContactItem item, IDictionary<string, string> data)

@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using Obvirio.Telvivex.DA;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.Util;
-using Obvirio.Telvivex.Util.StreamUtil;
 
 namespace Obvirio.Telvivex.SmrtSync
 {

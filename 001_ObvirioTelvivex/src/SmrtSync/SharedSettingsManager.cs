@@ -1,6 +1,5 @@
 using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.DA;
-using Obvirio.Telvivex.DA.Ext;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.Util;
 using System;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Obvirio.Telvivex.DA;
-using Obvirio.Telvivex.SmrtSync.Serialization;
 using Obvirio.Telvivex.Util;
 using Obvirio.Telvivex.Schema.SP;
 

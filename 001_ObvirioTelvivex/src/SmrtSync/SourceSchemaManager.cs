@@ -1,12 +1,10 @@
 using System;
 using Obvirio.Telvivex.Util;
-using Obvirio.Telvivex.Util.StreamUtil;
 using System.Linq;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.DA;
 using Obvirio.Telvivex.Schema.SP;
 using Obvirio.Telvivex.Schema;
-using hrn = Obvirio.Telvivex.Hrn.TelvivexHrn;
 
 namespace Obvirio.Telvivex.SmrtSync
 {

@@ -12,7 +12,7 @@ namespace Obvirio.Telvivex.SmrtSync
     /// </summary>
     class UpgradeHelper
     {
-        private ILogger Log = LogManager.Create(typeof(UpgradeHelper));
+        private Util.ILogger Log = LogManager.Create(typeof(UpgradeHelper));
 
         private readonly Util.ParseUtils parseUtils = new Util.ParseUtils();
         private Util.ParseUtils ParseUtils

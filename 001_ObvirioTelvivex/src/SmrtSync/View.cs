@@ -1,15 +1,9 @@
 using System;
 using Obvirio.Telvivex.Util;
-using Obvirio.Telvivex.Util.StreamUtil;
 using Microsoft.Office.Interop.Outlook;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.DA;
 using Obvirio.Telvivex.Schema.SP;
-using hrn = Obvirio.Telvivex.Hrn.TelvivexHrn;
-using Obvirio.Telvivex.Platform;
-using Obvirio.Telvivex.Srv.Prot;
-using Obvirio.Telvivex.DA.Linq;
-using Obvirio.Telvivex.Crypt;
 
 namespace Obvirio.Telvivex.SmrtSync
 {

@@ -64,8 +64,8 @@ namespace Obvirio.Telvivex.UI
             var cookies = cookieAccess.GetCookies(rootUrl);
 
             loadCount++;
-            // The form is shown only when a page loads without FedAuth. A session that already has
-            // the cookie closes with OK without ever appearing.
+            // A page that loads with FedAuth closes the dialog with OK; otherwise it stays open
+            // for the user to log in.
             if (cookies["FedAuth"] != null)
             {
                 Cookies = cookies;

@@ -55,22 +55,22 @@ namespace Obvirio.Telvivex.UI
 
         private Obvirio.Telvivex.SmrtSync.SharedSettingsManager SettingManager
         {
-            get { return AddinModule.Active.SettingManager; }
+            get { return Obvirio.Telvivex.AddinModule.Active.SettingManager; }
         }
 
         private Obvirio.Telvivex.SmrtSync.ControllerManager ControllerManager
         {
-            get { return AddinModule.Active.ControllerManager; }
+            get { return Obvirio.Telvivex.AddinModule.Active.ControllerManager; }
         }
 
         private IAtomicTxProvider AtxP
         {
-            get { return AddinModule.Active.AtxP; }
+            get { return Obvirio.Telvivex.AddinModule.Active.AtxP; }
         }
 
         private ISyncContext OutlookContext
         {
-            get { return AddinModule.Active.OutlookContext; }
+            get { return Obvirio.Telvivex.AddinModule.Active.OutlookContext; }
         }
 
         private IEnumerable<string> GetSelectedEntryIds(Explorer explorer)
@@ -325,7 +325,7 @@ namespace Obvirio.Telvivex.UI
             var fid = fc.FolderId;
 
             var viewSettings = SettingManager.GetSettingsReadthrough<FolderViewSettings>(
-                folderId: fid, itemId: null, settingType: GridViewSettingType);
+                folderId: fid, sourceGuid: null, type: GridViewSettingType);
 
             // A stored setting with an empty view list is treated the same as no setting, so the
             // default view always comes back.

@@ -19,7 +19,6 @@ namespace Obvirio.Telvivex.UI
 
     using Obvirio.Telvivex.RemoteAccess.SP;
     using Obvirio.Telvivex.Schema.SP;
-    using Obvirio.Telvivex.Schema.SP.ItemSchema;
     using Obvirio.Telvivex.Util;
 
     using DevExpress.Utils;

@@ -350,6 +350,7 @@ namespace Obvirio.Telvivex.UI
             this.uxMachineID.Properties.ReadOnly = true;
             componentResourceManager.ApplyResources(this.uxActivationKey, "uxActivationKey");
             this.uxActivationKey.Name = "uxActivationKey";
+            this.uxActivationKey.TextChanged += new EventHandler(this.txtActivationKey_TextChanged);
             componentResourceManager.ApplyResources(this, "$this");
             this.AutoScaleMode = AutoScaleMode.Dpi;
             base.Controls.Add(this.uxActivationKey);

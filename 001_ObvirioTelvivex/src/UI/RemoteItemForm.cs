@@ -177,7 +177,7 @@ namespace Obvirio.Telvivex.UI
         {
             try
             {
-                RemoteItemContext context = Addin.GetContextSafe<RemoteItemContext>(this.InspectorObj);
+                RemoteItemContext context = Addin.GetContextSafe<RemoteItemContext>((Outlook.Inspector)this.InspectorObj);
                 // The pane is hidden when the inspector has no remote context, or when the context
                 // rejects this form. Init is skipped in that case.
                 if (context == null || !context.FormLoaded(this))

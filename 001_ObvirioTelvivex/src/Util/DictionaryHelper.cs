@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 
 namespace Obvirio.Telvivex.Util
 {
-    class DictionaryHelper
+    static class DictionaryHelper
     {
         /// <summary>
         /// Keys are sorted first, so insertion order does not change the result. K must be
@@ -49,7 +49,7 @@ namespace Obvirio.Telvivex.Util
         /// <summary>
         /// A duplicate key makes Add throw, and the items added before it remain.
         /// </summary>
-        public static D AddRange<D, K, V>(D dict, IEnumerable<KeyValuePair<K, V>> items) where D : IDictionary<K, V>
+        public static D AddRange<D, K, V>(this D dict, IEnumerable<KeyValuePair<K, V>> items) where D : IDictionary<K, V>
         {
             foreach (var kvp in items)
             {
@@ -58,7 +58,7 @@ namespace Obvirio.Telvivex.Util
             return dict;
         }
 
-        public static KeyValuePair<K, V> KVP<K, V>(K key, V value)
+        public static KeyValuePair<K, V> KVP<K, V>(this K key, V value)
         {
             return new KeyValuePair<K, V>(key, value);
         }
@@ -79,7 +79,12 @@ namespace Obvirio.Telvivex.Util
             return dict;
         }
 
-        public static V GetOrDefault<K, V>(IDictionary<K, V> dict, K key)
+        public static Dictionary<K, V> MergeLeft<K, V>(this IEnumerable<IDictionary<K, V>> dicts)
+        {
+            return MergeLeft(dicts.ToArray());
+        }
+
+        public static V GetOrDefault<K, V>(this IDictionary<K, V> dict, K key)
         {
             return GetOrElse(dict, key, default(V));
         }
@@ -101,7 +106,7 @@ namespace Obvirio.Telvivex.Util
         /// {a:1,b:2} minus {a:1,b:3} gives {b:2}. Keys found only in right are ignored.
         /// </summary>
         public static IDictionary<K, V> Subtract<K, V>(
-            IDictionary<K, V> left, IDictionary<K, V> right)
+            this IDictionary<K, V> left, IDictionary<K, V> right)
         {
             var result = new Dictionary<K, V>();
             foreach (var kvp in left)

@@ -24,7 +24,7 @@ namespace Obvirio.Telvivex.Util {
 
 		// similar to Partitioner.Create ^^;,
 		// but maintain ordering of collection by returning a LinkedList instead of Array
-		public static IEnumerable<IEnumerable<T>> GroupByN<T>(IEnumerable<T> source, int groupSize) {
+		public static IEnumerable<IEnumerable<T>> GroupByN<T>(this IEnumerable<T> source, int groupSize) {
 			if(groupSize <= 0)
 				throw new ArgumentOutOfRangeException("groupSize");
 

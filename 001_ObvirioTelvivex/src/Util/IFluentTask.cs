@@ -9,4 +9,11 @@ namespace Obvirio.Telvivex.Util
         bool IsCancelled { get; }
         bool IsActive { get; }
     }
+
+    /// <summary>
+    /// Marks an exception that cancels a task rather than failing it.
+    /// </summary>
+    interface IFluentTaskCancelException
+    {
+    }
 }

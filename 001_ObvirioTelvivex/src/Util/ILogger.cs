@@ -10,8 +10,10 @@ namespace Obvirio.Telvivex.Util
     {
         void Critical(string message, Exception ex, params object[] obj);
         void Critical(Exception ex);
+        void Critical(string message, params object[] obj);
         void Warning(string message, Exception ex, params object[] obj);
         void Warning(Exception ex);
+        void Warning(string message, params object[] obj);
         void General(string message, params object[] obj);
         void Verbose(string message, params object[] obj);
     }

@@ -1,6 +1,5 @@
 using System.Security.Permissions;
 
-using Obvirio.Telvivex.Config.StatePersistence;
 using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.Util;
 

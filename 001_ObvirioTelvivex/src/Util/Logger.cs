@@ -152,6 +152,14 @@ namespace Obvirio.Telvivex.Util {
 			TraceEvent(TraceEventType.Error, Format(GetNameOfCaller(), null, ex));
 		}
 
+		public void Critical(string message, params object[] obj) {
+			TraceEvent(TraceEventType.Error, Format(GetNameOfCaller(), message, null, obj));
+		}
+
+		public void Warning(string message, params object[] obj) {
+			TraceEvent(TraceEventType.Warning, Format(GetNameOfCaller(), message, null, obj));
+		}
+
 		public void Warning(string message, Exception ex, params object[] obj) {
 			TraceEvent(TraceEventType.Warning, Format(GetNameOfCaller(), message, ex, obj));
 		}

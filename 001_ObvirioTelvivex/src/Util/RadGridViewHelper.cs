@@ -7,14 +7,14 @@ using Telerik.WinControls.UI;
 
 namespace Obvirio.Telvivex.Util
 {
-	class RadGridViewHelper
+	static class RadGridViewHelper
 	{
 
 		/// <summary>
 		/// Puts the grid back to its default view: grouping, sorting and filters are cleared, and
 		/// every data column is shown, unpinned and sized to its content.
 		/// </summary>
-		public static void Reset(RadGridView grid)
+		public static void Reset(this RadGridView grid)
 		{
 			grid.GroupDescriptors.Clear();
 			grid.SortDescriptors.Clear();
@@ -127,7 +127,7 @@ namespace Obvirio.Telvivex.Util
 			}
 		}
 
-		public static GridViewLayout ExtractLayout(RadGridView view)
+		public static GridViewLayout ExtractLayout(this RadGridView view)
 		{
 			if (view == null) throw new ArgumentNullException("view");
 			var result = new GridViewLayout();
@@ -179,7 +179,7 @@ namespace Obvirio.Telvivex.Util
 		/// This method adds to the grid's current grouping and sorting without clearing it, so
 		/// applying a layout twice duplicates them; call Reset first to get an exact match.
 		/// </summary>
-		public static void ApplyLayout(RadGridView view, GridViewLayout layout)
+		public static void ApplyLayout(this RadGridView view, GridViewLayout layout)
 		{
 			if (view == null) throw new ArgumentNullException("view");
 			if (layout == null) throw new ArgumentNullException("layout");
@@ -217,12 +217,12 @@ namespace Obvirio.Telvivex.Util
 			}
 		}
 
-		public static string SaveLayout(RadGridView view)
+		public static string SaveLayout(this RadGridView view)
 		{
 			return XmlUtil.Serialize(ExtractLayout(view));
 		}
 
-		public static void LoadLayout(RadGridView view, string str)
+		public static void LoadLayout(this RadGridView view, string str)
 		{
 			var layout = XmlUtil.Deserialize<GridViewLayout>(str);
 			ApplyLayout(view, layout);

@@ -9,8 +9,9 @@ namespace Obvirio.Telvivex.Util
         // own type,
         public static byte[] BinaryValueAsByteArray(object binary)
         {
-            // Any input that is not object[], including a real byte[], yields null. Each element
-            // must be a boxed byte, or Cast throws.
+            // A real byte[] passes through; any other input that is not object[] yields null. Each
+            // element must be a boxed byte, or Cast throws.
+            if (binary is byte[]) return (byte[])binary;
             var objects = binary as object[];
             if (null != objects)
             {

@@ -23,6 +23,17 @@ namespace Obvirio.Telvivex.Util
 		}
 
 
+		public T Load<T>(T loader) where T : IRegistryLoader
+		{
+			WithOpenKeys(loader.Load);
+			return loader;
+		}
+
+		public void Save<T>(T loader) where T : IRegistryLoader
+		{
+			WithOpenKeys(loader.Save);
+		}
+
 		private readonly RegistryHelper registryHelper = new RegistryHelper();
 		private RegistryHelper RegistryHelper { get { return registryHelper; } }
 

@@ -2,13 +2,13 @@ using System;
 
 namespace Obvirio.Telvivex.Util
 {
-	class StringUtil
+	static class StringUtil
     {
         /// <summary>
         /// Returns the last len characters or the whole string if shorter, e.g. ("abcdef", 3) gives
         /// "def".
         /// </summary>
-        public static string TakeRightmost(string str, int len)
+        public static string TakeRightmost(this string str, int len)
         {
             if (str == null) { throw new ArgumentNullException("str"); }
             if (len < 0) { throw new ArgumentOutOfRangeException("len"); }

@@ -10,7 +10,7 @@ using System.Runtime.Serialization;
 namespace Obvirio.Telvivex.Util {
 	// helper class to smoothly serialize/deserialize by hand
 	// (as opposed to implement IXmlSerializable)
-	class XmlUtil {
+	static class XmlUtil {
 		/// <summary>
 		/// Escapes markup characters for use as XML element text, e.g. "a&lt;b" becomes
 		/// "a&amp;lt;b".
@@ -85,12 +85,12 @@ namespace Obvirio.Telvivex.Util {
 		}
 
 		// just a bit more condensed than DCS
-		public static byte[] SerializeAsBlob<T>(T obj, SerializeFlags flags) where T : class {
+		public static byte[] SerializeAsBlob<T>(this T obj, SerializeFlags flags = SerializeFlags.None) where T : class {
 			return SerializeAsBlob(typeof(T), obj, flags);
 		}
 
 		// just a bit more condensed than DCS
-		public static byte[] SerializeAsBlob(Type t, object obj, SerializeFlags flags) {
+		public static byte[] SerializeAsBlob(Type t, object obj, SerializeFlags flags = SerializeFlags.None) {
 			var withDeflate = (flags & SerializeFlags.Deflate) != 0;
 			var useTextWriter = (flags & SerializeFlags.UseTextWriter) != 0;
 
@@ -135,7 +135,7 @@ namespace Obvirio.Telvivex.Util {
 
 		private static byte[] BlobSignature = new byte[] { (byte)'B', (byte)'L', (byte)'!' };
 
-		public static T DeserializeBlob<T>(byte[] src) where T : class {
+		public static T DeserializeBlob<T>(this byte[] src) where T : class {
 			return (T)DeserializeBlob(typeof(T), src);
 		}
 

@@ -175,6 +175,7 @@ namespace Obvirio.Telvivex.RemoteAccess.SP
             XElement schema = null;
 
             ChangeResults results; 
+            bool invalidToken = false;
             // Follows paging and MoreChanges until the server reports no more data. The first call
             // sends the change token. Later pages send only the paging position, because the token
             // and the page position are not sent together.
@@ -206,12 +207,14 @@ namespace Obvirio.Telvivex.RemoteAccess.SP
                 // across pages are not removed.
                 items.AddRange(results.Items);
                 deletedItems.AddRange(results.DeletedItems);
-            } while (!results.InvalidTokenSupplied && (results.MoreChanges || results.Page != null));
+                invalidToken |= results.InvalidTokenSupplied;
+                // After an invalid token the listing is complete only once its last page is read.
+            } while (results.Page != null || (!results.InvalidTokenSupplied && results.MoreChanges));
 
             return new ChangeResults
                        {
-                           NextChangeToken = !results.InvalidTokenSupplied ? changeToken : null,
-                           InvalidTokenSupplied = results.InvalidTokenSupplied,
+                           NextChangeToken = !invalidToken ? changeToken : null,
+                           InvalidTokenSupplied = invalidToken,
                            Schema = schema,
                            Items = items,
                            DeletedItems = deletedItems,

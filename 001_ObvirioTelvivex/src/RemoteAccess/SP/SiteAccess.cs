@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using System.Xml.XPath;
 using System.Threading;
 
-using Obvirio.Telvivex.RemoteAccess.SP.Auth;
 using Obvirio.Telvivex.Util;
 
 using t = System.Threading.Tasks;

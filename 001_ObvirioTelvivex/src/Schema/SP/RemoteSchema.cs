@@ -6,9 +6,7 @@ using OBJID = System.Int64;
 using FID = System.Guid;
 using EID  = System.Int64;
 
-using PropertyLookup = System.Collections.Generic.IDictionary<System.Guid, Obvirio.Telvivex.PropertyHandling.MappedProperty>;
 using PropID = System.Int64;
-using Obvirio.Telvivex.PropertyHandling;
 using Obvirio.Telvivex.SmrtSync;
 
 namespace Obvirio.Telvivex.Schema.SP {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obvirio.Telvivex.Util;
-using Obvirio.Telvivex.Schema.SP.Types;
 namespace Obvirio.Telvivex.Schema.SP
 {
 	/// <summary>

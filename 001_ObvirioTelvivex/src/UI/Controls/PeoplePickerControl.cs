@@ -8,8 +8,6 @@ using Obvirio.Telvivex.RemoteAccess.SP;
 using Telerik.WinControls.UI;
 using Obvirio.Telvivex.UI.PeoplePicker;
 using Obvirio.Telvivex.DA;
-using Obvirio.Telvivex.DA.Attributes;
-using Obvirio.Telvivex.Auth;
 
 namespace Obvirio.Telvivex.UI.Controls
 {

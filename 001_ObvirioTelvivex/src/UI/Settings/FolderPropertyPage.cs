@@ -24,7 +24,7 @@ namespace Obvirio.Telvivex.UI.Settings
         private FolderPropertyPane uxFolderPropertyPane;
         private System.ComponentModel.Container components;
 
-        private Util.ILogger Log = Util.LogManager.Create(typeof(FolderPropertyPage));
+        private Util.ILogger Log = LogManager.Create(typeof(FolderPropertyPage));
         
         public FolderPropertyPage()
         {

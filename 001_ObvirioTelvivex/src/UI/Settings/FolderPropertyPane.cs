@@ -8,7 +8,7 @@ using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.Schema.SP;
 using Obvirio.Telvivex.Util;
-using Obvirio.Telvivex.Util.ComUtil;
+using static Obvirio.Telvivex.Util.ComUtil;
 using Obvirio.Telvivex.UI.Settings;
 using Obvirio.Telvivex.UI.Wizards;
 using Obvirio.Telvivex.SmrtSync;

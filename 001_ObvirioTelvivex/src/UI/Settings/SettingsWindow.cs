@@ -11,7 +11,6 @@ using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.Util;
 using Obvirio.Telvivex.UI;
-using Obvirio.Telvivex.Schema.sp2010;
 using Obvirio.Telvivex.Schema;
 using Obvirio.Telvivex.Schema.SP;
 

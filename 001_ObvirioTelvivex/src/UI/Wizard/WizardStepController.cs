@@ -93,6 +93,17 @@ namespace Obvirio.Telvivex.UI.Wizard
 				SetImmediateState(WizardStepStates.Incomplete);
 		}
 
+		/// <summary>
+		/// Raises ActionInitiated; any subscriber may refuse the action by setting Cancel.
+		/// </summary>
+		public bool OnActionInitiated(WizardButtons actions)
+		{
+			var args = new ActionInitiatedEventArgs { Action = actions };
+			if (ActionInitiated != null)
+				ActionInitiated(this, args);
+			return !args.Cancel;
+		}
+
 		public class ActionInitiatedEventArgs
 		{
 			public WizardButtons Action;

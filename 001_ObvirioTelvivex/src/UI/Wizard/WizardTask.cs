@@ -81,7 +81,7 @@ namespace Obvirio.Telvivex.UI.Wizard
             }
         }
 
-        protected void ActivateStepPage<T>(T step, WizardButtons actions, string nextVerb) where T : WizardPage
+        protected void ActivateStepPage<T>(T step, WizardButtons actions, string nextVerb = null) where T : WizardPage
         {
             wizard.ShowPage(step);
             wizard.SetAvailableActions(actions, nextVerb);

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.ProtocolUrl;
-using Obvirio.Telvivex.RemoteAccess.SP.ItemAccess;
+using static Obvirio.Telvivex.RemoteAccess.SP.ItemAccess;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.RemoteAccess.SP;
 using Obvirio.Telvivex.UI.Wizard;

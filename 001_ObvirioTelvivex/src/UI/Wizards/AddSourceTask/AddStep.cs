@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.RemoteAccess.SP;
-using Obvirio.Telvivex.RemoteAccess.SP.ItemAccess;
+using static Obvirio.Telvivex.RemoteAccess.SP.ItemAccess;
 using Obvirio.Telvivex.Util;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.UI.Wizard;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Obvirio.Telvivex.Config;
 using Obvirio.Telvivex.OutlookSupport;
-using Obvirio.Telvivex.RemoteAccess.SP.SiteAccess;
+using static Obvirio.Telvivex.RemoteAccess.SP.SiteAccess;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.UI.Wizard;
 using Obvirio.Telvivex.Util;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Obvirio.Telvivex.Config;
-using Obvirio.Telvivex.RemoteAccess.SP.SiteAccess;
+using static Obvirio.Telvivex.RemoteAccess.SP.SiteAccess;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.Util;
@@ -53,9 +53,9 @@ namespace Obvirio.Telvivex.UI.Wizards.FindListsTask
             // The step counts as complete only when at least one new list is ticked; null and
             // empty both leave it incomplete.
             if (null != OutSelectedTaskLists && OutSelectedTaskLists.Any())
-                return Wizard.WizardStepStates.Complete;
+                return UI.Wizard.WizardStepStates.Complete;
 
-            return Wizard.WizardStepStates.Incomplete;
+            return UI.Wizard.WizardStepStates.Incomplete;
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Obvirio.Telvivex.UI.Wizards.FindListsTask
             uxAvailableLists.Items.Clear();
             uxAvailableLists.Groups.Clear();
 
-            this.uxAvailableLists.View = View.Details;
+            this.uxAvailableLists.View = System.Windows.Forms.View.Details;
             this.uxAvailableLists.AllowColumnReorder = true;
             this.uxAvailableLists.MultiSelect = true;
             this.uxAvailableLists.CheckBoxes = true;

@@ -34,6 +34,7 @@ namespace Obvirio.Telvivex.UI.Wizards.FindListsTask {
             // 
             this.uxContent.Controls.Add(this.uxOperationText);
             this.uxContent.Controls.Add(this.uxProgressBar);
+            this.uxContent.Controls.Add(this.label1);
             // 
             // label1
             // 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Obvirio.Telvivex.UI.Wizard;
 using System.Windows.Forms;
-using Obvirio.Telvivex.RemoteAccess.SP.SiteAccess;
+using static Obvirio.Telvivex.RemoteAccess.SP.SiteAccess;
 
 namespace Obvirio.Telvivex.UI.Wizards.FindListsTask
 {

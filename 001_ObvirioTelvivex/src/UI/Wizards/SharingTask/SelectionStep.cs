@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Obvirio.Telvivex.Util;
-using Obvirio.Telvivex.Platform;
 using Obvirio.Telvivex.OutlookSupport;
 using Obvirio.Telvivex.SmrtSync;
 using Obvirio.Telvivex.Config;

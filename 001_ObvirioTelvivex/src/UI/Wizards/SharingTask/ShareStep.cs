@@ -6,8 +6,8 @@ using DevExpress.XtraEditors;
 
 namespace Obvirio.Telvivex.UI.Wizards.SharingTask {
     partial class ShareStep : InteriorWizardPage, IWizardStep {
-        public SharingTask.Selection InShareTarget { private get; set; }
-        public SharingTask.Selection OutShareTarget { get { return InShareTarget; } }
+        public Selection InShareTarget { private get; set; }
+        public Selection OutShareTarget { get { return InShareTarget; } }
 
         public string OutSuggestedFolder { get { return uxSuggestedFolder.Text; } }
 
@@ -58,7 +58,7 @@ namespace Obvirio.Telvivex.UI.Wizards.SharingTask {
         /// Builds the data for a single-section sharing link from the stored source and folder
         /// settings and the remote schema; throws if either settings entry is missing.
         /// </summary>
-        public ProtocolUrl.SharingData GetSharingData(SharingTask.Selection selection, string suggestedFolder) {
+        public ProtocolUrl.SharingData GetSharingData(Selection selection, string suggestedFolder) {
             var result = new ProtocolUrl.SharingData();
 
             var sourceSettings = SettingManager.GetSourceSettings(selection.SourceGuid);

@@ -1,0 +1,9 @@
+namespace Obvirio.Telvivex.UI
+{
+    /// <summary>
+    /// Marks a form shown for an Outlook item.
+    /// </summary>
+    interface IItemForm
+    {
+    }
+}
