@@ -418,22 +418,24 @@ namespace Telerik.WinControls.UI
             var keys = GroupDescriptors.Select(g => Tuple.Create(Field(g.Expression), ListSortDirection.Ascending))
                 .Concat(SortDescriptors.Select(s => Tuple.Create(Field(s.PropertyName), s.Direction)))
                 .Where(k => Bound(k.Item1)).ToList();
-            if (binding.SupportsSorting)
+            var props = binding.GetItemProperties(null);
+            if (binding.List is IBindingListView view)
             {
-                if (keys.Count == 0) binding.RemoveSort();
-                else binding.Sort = string.Join(", ", keys.Select(k => Quote(k.Item1) + (k.Item2 == ListSortDirection.Ascending ? " ASC" : " DESC")));
+                if (keys.Count == 0) { if (view.SupportsSorting) view.RemoveSort(); }
+                else if (view.SupportsAdvancedSorting)
+                    view.ApplySort(new ListSortDescriptionCollection(keys.Select(k => new ListSortDescription(props.Find(k.Item1, false), k.Item2)).ToArray()));
             }
             foreach (var s in SortDescriptors)
             {
                 var col = Columns[s.PropertyName];
                 if (col != null) col.Inner.HeaderCell.SortGlyphDirection = s.Direction == ListSortDirection.Ascending ? SortOrder.Ascending : SortOrder.Descending;
             }
-            if (binding.SupportsFiltering)
+            if (binding.List is IBindingListView filtered && filtered.SupportsFiltering)
             {
                 var expr = string.Join(" AND ", FilterDescriptors.Where(f => f.PropertyName != null && f.Operator != FilterOperator.None && Bound(Field(f.PropertyName)))
                     .Select(f => "(" + FilterExpression(Field(f.PropertyName), f.Operator, f.Value) + ")"));
-                try { if (expr.Length == 0) binding.RemoveFilter(); else binding.Filter = expr; }
-                catch (Exception) { binding.RemoveFilter(); }
+                try { if (expr.Length == 0) filtered.RemoveFilter(); else filtered.Filter = expr; }
+                catch (Exception) { filtered.RemoveFilter(); }
             }
             rebinding = false;
             ApplyCustomFiltering();

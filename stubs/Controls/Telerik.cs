@@ -119,21 +119,29 @@ namespace Telerik.WinControls.UI
         public void EndInit() { }
     }
 
-    // Text starting with <html> is shown without its markup; Text reads back what was set.
+    // Text starting with <html> is drawn without its markup; Text reads back what was set.
     public class RadLabel : Label, ISupportInitialize
     {
-        string text;
+        string plain;
         public RadLabel() { RootElement = new RadElement(this); AutoSize = true; }
         public RadElement RootElement { get; }
-        public override string Text
+        protected override void OnTextChanged(EventArgs e)
         {
-            get => text ?? base.Text;
-            set
-            {
-                text = value;
-                base.Text = value != null && value.TrimStart().StartsWith("<html>", StringComparison.OrdinalIgnoreCase)
-                    ? StandIn.HtmlText.ToPlain(value) : value;
-            }
+            var t = Text;
+            plain = t != null && t.TrimStart().StartsWith("<html>", StringComparison.OrdinalIgnoreCase) ? StandIn.HtmlText.ToPlain(t) : null;
+            base.OnTextChanged(e);
+        }
+        public override Size GetPreferredSize(Size proposed)
+        {
+            if (plain == null) return base.GetPreferredSize(proposed);
+            int w = MaximumSize.Width > 0 ? MaximumSize.Width - Padding.Horizontal : int.MaxValue;
+            return TextRenderer.MeasureText(plain, Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak) + Padding.Size;
+        }
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            if (plain == null) { base.OnPaint(e); return; }
+            var r = new Rectangle(Padding.Left, Padding.Top, ClientSize.Width - Padding.Horizontal, ClientSize.Height - Padding.Vertical);
+            TextRenderer.DrawText(e.Graphics, plain, Font, r, Enabled ? ForeColor : SystemColors.GrayText, TextFormatFlags.WordBreak);
         }
         public void BeginInit() { }
         public void EndInit() { }

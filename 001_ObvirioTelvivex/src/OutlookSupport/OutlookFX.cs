@@ -59,6 +59,9 @@ namespace Obvirio.Telvivex.OutlookSupport
         public static bool IsOutlookItemModified(object outlookItem)
         {
             var t = outlookItem.GetType();
+            // An object that is not COM has no dispatch ids; its !Saved means the same.
+            if (!Marshal.IsComObject(outlookItem))
+                return !(bool) t.InvokeMember("Saved", BindingFlags.GetProperty, null, outlookItem, null);
             // DISPID 0xF024 is read late-bound by id, so the same call works on mail, appointment,
             // task or any other item type. The result is cast straight to bool, so a target that
             // lacks this dispatch id throws rather than returning false.

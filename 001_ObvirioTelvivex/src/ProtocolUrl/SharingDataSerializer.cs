@@ -56,7 +56,7 @@ namespace Obvirio.Telvivex.ProtocolUrl
                     SiteUrl = sts.SiteUrl,
                     ListName = sts.ListName,
                     ListGuid = sts.ListGuid,
-                    ListRelativePath = new Uri(sts.ListRelativePath, UriKind.RelativeOrAbsolute),
+                    ListRelativePath = new Uri(sts.ListRelativePath, UriKind.Relative),
                     UserId = sts.UserId,
                 };
                 return new SharingData { OriginalUri = uri, Sections = new ISharingSection[] { section } };

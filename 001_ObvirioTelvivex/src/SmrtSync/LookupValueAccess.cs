@@ -81,8 +81,11 @@ namespace Obvirio.Telvivex.SmrtSync
 
         private static LookupValues Find(IAtomicTx atx, Uri siteUrl, ValueSetId vs)
         {
-            var site = Site(siteUrl, vs);
-            var sourceGuid = SourceController.ComputeSourceGuid(site, new Guid(vs.ListName));
+            // A list that is not named by its GUID (e.g. "Self") has no stored values.
+            Guid listGuid;
+            if (!Guid.TryParse(vs.ListName, out listGuid))
+                return null;
+            var sourceGuid = SourceController.ComputeSourceGuid(Site(siteUrl, vs), listGuid);
             var source = atx.Oh.FindSingle(new Source { SourceGuid = sourceGuid });
             return source == null ? null : atx.Oh.FindSingle(new LookupValues { Source = source.OID, Field = vs.FieldName });
         }

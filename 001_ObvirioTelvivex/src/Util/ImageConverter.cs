@@ -27,7 +27,15 @@ namespace Obvirio.Telvivex.Util
             public static stdole.IPictureDisp Convert(Image image)
             {
                 //returns an IPictureDisp object (stdole standard type library)
-                return (stdole.IPictureDisp)AxHost.GetIPictureDispFromPicture(image);
+                try
+                {
+                    return (stdole.IPictureDisp)AxHost.GetIPictureDispFromPicture(image);
+                }
+                catch (NotImplementedException)
+                {
+                    // Without OLE (Mono) there is no picture; the control shows none.
+                    return null;
+                }
             }
         }
     }
