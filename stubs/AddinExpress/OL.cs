@@ -132,7 +132,12 @@ namespace AddinExpress.OL
         public event SelectionChange_EventHandler ADXSelectionChange;
         public event Leave_EventHandler ADXLeave;
 
-        public void RaiseBeforeFormShow() => ADXBeforeFormShow?.Invoke();
+        // Add-in Express has made the form's window (embedded in Outlook's) before it raises BeforeFormShow.
+        public void RaiseBeforeFormShow()
+        {
+            if (!IsHandleCreated) CreateHandle();
+            ADXBeforeFormShow?.Invoke();
+        }
         public void RaiseAfterFormShow() => ADXAfterFormShow?.Invoke();
         public void RaiseSelectionChange() => ADXSelectionChange?.Invoke();
         public void RaiseLeave() => ADXLeave?.Invoke(this, new ADXLeaveEventArgs());

@@ -112,6 +112,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         public int Count => db.Items(f).Count();
         public object this[int Index] => db.View(db.Items(f).ElementAt(Index - 1));
+        // A new unsaved item in this folder, of the folder's kind unless Type (an OlItemType) says otherwise.
+        public object Add(object Type = null) => db.View(db.New(f.Id, Type is OlItemType t ? t : f.Type));
         public IEnumerator GetEnumerator() => db.Items(f).Select(db.View).ToList().GetEnumerator();
     }
 

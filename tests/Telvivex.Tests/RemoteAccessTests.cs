@@ -28,6 +28,7 @@ namespace Telvivex.Tests
     {
         static readonly Guid TasksId = new Guid("4F1AEE7D-52F9-4643-897F-C5098FEA1F5A");
         static readonly Guid ContactsId = new Guid("DBDFE68E-7465-4272-838D-B81CD9504B29");
+        static readonly Guid CalendarId = new Guid("B7E40ACD-D6C9-4792-83E3-883AE9196823");
         static readonly Guid ProjectTasksId = new Guid("5164627B-AE3D-4D46-8304-B3EBCC48AEDA");
 
         readonly SharePointFixture sp;
@@ -153,19 +154,28 @@ namespace Telvivex.Tests
         }
 
         [Fact]
+        public void OnlyMyTasksKeepsTasksAssignedToMeAndMyOwnUnassignedOnes()
+        {
+            // DataSync.Downsync with a folder set to download only my tasks (the current user is Alex, id 1).
+            var mine = new SAPT(agent).GetChangesSinceToken(List(site, TasksId), null, new[] { "Title" },
+                new SAPT.GetChangesSinceTokenOptions { DownloadMyTasksOnly = true });
+            Assert.Equal(new[] { 1, 3 }, mine.Items.Select(i => i.Id));
+        }
+
+        [Fact]
         public void LargeUploadsAreSplitAndLargeChangeSetsAreReadToTheEnd()
         {
             // More actions than one UpdateListItems may carry, then more changes than one reply (rowLimit 100) holds.
-            var token = Changes(ContactsId, null, "Title").NextChangeToken;
+            var token = Changes(CalendarId, null, "Title").NextChangeToken;
             int n = SAPT.MaxUpdateCount + 1;
-            var results = new SAPT(agent).UpdateItems(List(site, ContactsId),
+            var results = new SAPT(agent).UpdateItems(List(site, CalendarId),
                 Enumerable.Range(0, n).Select(i => Act(SAPT.UpdateTask.Create, 0, 0, "Title", "Bulk " + i)).ToList()).ToList();
-            Assert.Equal(Enumerable.Range(0, n).Select(i => "Bulk " + i), results.Select(r => (string)r.Action.Fields["Title"]));
-            Assert.Equal(n, results.Select(r => r.Status.ItemId).Where(id => id > 3).Distinct().Count());
+            // Batch ids restart in each request; every result still pairs with its own action.
+            Assert.Equal(Enumerable.Range(0, n).Select(i => "Bulk " + i + "=" + (6 + i)), results.Select(r => r.Action.Fields["Title"] + "=" + r.Status.ItemId));
 
-            var since = Changes(ContactsId, token, "Title");
+            var since = Changes(CalendarId, token, "Title");
             Assert.Equal(results.Select(r => r.Status.ItemId), since.Items.Select(i => i.Id));
-            Assert.Equal(n + 3, Changes(ContactsId, null, "Title").Items.Select(i => i.Id).Distinct().Count());
+            Assert.Equal(Enumerable.Range(1, n + 5), Changes(CalendarId, null, "Title").Items.Select(i => i.Id));
         }
 
         [Fact]

@@ -895,8 +895,8 @@ namespace Obvirio.Telvivex.RemoteAccess.SP
                            Title = title,
                            Description = description,
                            ServerTemplate = template,
-                           RelativeWebUrl = new Uri(webFullUrl, UriKind.RelativeOrAbsolute),
-                           DefaultViewUrl = new Uri(defaultViewUrl, UriKind.RelativeOrAbsolute),
+                           RelativeWebUrl = new Uri(webFullUrl, UriKind.Relative),
+                           DefaultViewUrl = new Uri(defaultViewUrl, UriKind.Relative),
                            ListId = listId,
                            ItemSchemas = schema,
                        };

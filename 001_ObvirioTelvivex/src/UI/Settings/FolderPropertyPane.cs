@@ -252,6 +252,7 @@ namespace Obvirio.Telvivex.UI.Settings
             var folderId = GetFolderId();
             WizardLauncher.LaunchAddSource(folderId, sourceManipulator, ()=>{
                 RebindSourceList();
+                OnPropertyChanged("sources");
             });
         }
 

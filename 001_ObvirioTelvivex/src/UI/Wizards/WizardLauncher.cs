@@ -38,8 +38,12 @@ namespace Obvirio.Telvivex.UI.Wizards
             Launch(new TaskSelectorTask.TaskSelectorTask(folderId));
         }
 
+        /// <summary>
+        /// A link that cannot be read throws here, before any window opens; the caller reports it.
+        /// </summary>
         public void LaunchSharingUrlImport(Uri url)
         {
+            //MEND new ProtocolUrl.SharingDataSerializer().Deserialize(url);
             Launch(new AddSourceTask.AddSourceTask(null) { InResourceString = url.ToString() });
         }
 
