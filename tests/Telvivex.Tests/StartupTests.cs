@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Obvirio.Telvivex.Config;
 using Xunit;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace Telvivex.Tests
 {
@@ -40,6 +41,29 @@ namespace Telvivex.Tests
                 var db = Path.Combine(host.DataFolder, "main.sqlite3");
                 Assert.Equal(1311, Obvirio.Telvivex.DA.DAO.TestDatabase(host.DataFolder));
                 Assert.True(new FileInfo(db).Length > 4096);
+            }
+        }
+
+        [Fact]
+        public void ExplorerRibbonShowsItsButtonsOnlyForCalendarContactAndTaskFolders()
+        {
+            using (var host = new AddinHost())
+            {
+                var xml = host.Ui(() => host.Module.RaiseRibbonBeforeLoad("Microsoft.Outlook.Explorer"));
+                foreach (var id in new[] { "erConnect", "erShare", "erAssistant" })
+                    Assert.Contains("id=\"" + id + "\"", xml);
+                Assert.Equal("", host.Ui(() => host.Module.RaiseRibbonBeforeLoad("Microsoft.Outlook.Mail.Read")));
+                Func<string, bool> visible = name => host.Ui(() =>
+                {
+                    var explorer = host.Outlook.ActiveExplorer();
+                    var root = (Outlook.Folder)((Outlook.Folder)host.Outlook.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox)).Parent;
+                    explorer.CurrentFolder = root.Folders.Cast<Outlook.MAPIFolder>().First(f => f.Name == name);
+                    return host.Module.erFolderTab_GetVisible(new Microsoft.Office.Core.RibbonControl { Id = "erFolderTab", Context = explorer });
+                });
+                Assert.True(visible("Calendar"));
+                Assert.True(visible("Contacts"));
+                Assert.True(visible("Tasks"));
+                Assert.False(visible("Inbox"));
             }
         }
 
