@@ -893,8 +893,10 @@ namespace Obvirio.Telvivex
       int rowLength = array.GetUpperBound(0) + 1;
       for (int i = 0; i < rowLength; i++)
       {
-        DataRow col = this.backing.NewRow();
         byte[] entryId = (byte[])array.GetValue(i, entryIdInt);
+        if (!ShouldShowEntryId(entryId.AsHexString()))
+          continue;
+        DataRow col = this.backing.NewRow();
         // Only the entry ID is stored here. The store ID is left null.
         col[Keys.OutlookId] = new OutlookId(entryId, null);
         col[Keys.RecordKey] = (byte[])array.GetValue(i, recordKeyInt);

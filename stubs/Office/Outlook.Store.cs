@@ -398,7 +398,8 @@ namespace Microsoft.Office.Interop.Outlook
             if (!existed)
             {
                 r.Eid = NewEid();
-                r.Created = r.Modified;
+                // PR_CREATION_TIME set before the first save is kept, as a PST store keeps it for imported items.
+                r.Created = r.P.TryGetValue(Rec.CreatedTag, out var made) ? Rec.Utc((DateTime)made) : r.Modified;
                 r.P[Rec.RecordKeyTag] = Guid.NewGuid().ToByteArray();
                 live[r.Id] = r;
             }

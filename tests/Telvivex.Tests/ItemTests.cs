@@ -16,8 +16,15 @@ using SharePointStandIn;
 using Obvirio.Telvivex.RemoteAccess;
 using Obvirio.Telvivex.RemoteAccess.SP;
 using Obvirio.Telvivex.UI.Controls;
+using Obvirio.Telvivex.UI.PeoplePicker;
 using Obvirio.Telvivex.OutlookSupport;
+using Obvirio.Telvivex.DA;
+using Obvirio.Telvivex.Schema.SP;
+using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors;
+using Telerik.WinControls;
+using Telerik.WinControls.UI;
+using Telerik.WinControls.Data;
 using Xunit;
 using Core = Microsoft.Office.Core;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -44,6 +51,7 @@ namespace Telvivex.Tests
 
         public void Dispose()
         {
+            host.Ui(() => { timers.ForEach(t => t.Dispose()); timers.Clear(); });
             host.Ui(() => { foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f.Name != "").ToList()) f.Dispose(); });
             sp.Stop();
             host.Dispose();
@@ -55,18 +63,27 @@ namespace Telvivex.Tests
                 if (DateTime.Now > end) throw new TimeoutException();
         }
 
+        static readonly List<System.Windows.Forms.Timer> timers = new List<System.Windows.Forms.Timer>();
+
         // Acts on the first shown form of type T (modal dialogs and message boxes run their own loop).
-        static void WhenShown<T>(Action<T> act) where T : Form
+        static void WhenShown<T>(Action<T> act, Func<T, bool> match = null) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timers.Add(timer);
             timer.Tick += (s, e) =>
             {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)));
                 if (form == null) return;
                 timer.Dispose();
                 act(form);
             };
             timer.Start();
+        }
+
+        // Answers the next message box; its caption is kept in captions.
+        static void Answer(DialogResult result, List<string> captions = null)
+        {
+            WhenShown<Form>(f => { captions?.Add(f.Text); f.DialogResult = result; }, f => f.GetType().Name == "MessageBoxForm");
         }
 
         // AddSourceTask.AddSource on the Tasks folder: settings fetched and named after the list, the settings window
@@ -167,7 +184,7 @@ namespace Telvivex.Tests
             return host.Ui(() =>
             {
                 var rows = All<ItemDataEditor>(pane).Single().Controls.Cast<Control>().ToList();
-                return Enumerable.Range(0, rows.Count / 2).ToDictionary(i => rows[2 * i].Text.TrimEnd('*'), i => rows[2 * i + 1]);
+                return Enumerable.Range(0, rows.Count / 2).ToDictionary(i => rows[2 * i].Text.Replace("*", ""), i => rows[2 * i + 1]);
             });
         }
 
@@ -243,13 +260,13 @@ namespace Telvivex.Tests
             Assert.NotNull(Pane(inspector));
         }
 
-        // The sources the add-in's model connects the item to (as DetermineAttachedSources reads them).
-        Guid[] Links(Outlook.Folder folder, object item)
+        // The states of every link the item's view item has.
+        DataItemViewItem.LinkStates[] States(Outlook.Folder folder, object item)
         {
             return host.Ui(() => host.Module.AtxP.AtomicTx(atx =>
             {
                 var vi = new ModelAccess().FindPrimaryViewItem(atx, folder, OutlookItem.Borrow(item).RecordKey);
-                return vi == null ? new Guid[0] : new ModelAccess().ConnectedSources(atx, vi).ToArray();
+                return vi == null ? new DataItemViewItem.LinkStates[0] : atx.Oh.Find(new DataItemViewItem { ViewItemId = vi.OID }).Select(dv => dv.LinkState).ToArray();
             }));
         }
 
@@ -286,13 +303,221 @@ namespace Telvivex.Tests
                 t.Save();
                 return t;
             });
-            var source = SourceController.ComputeSourceGuid(new Uri(sp.SiteUrl + "/"), TasksId);
-            Assert.Empty(Links(folder, item));
+            Assert.Empty(States(folder, item));
             AttachMenu(item, true);
-            Assert.Equal(new[] { source }, Links(folder, item));
+            Assert.Equal(new[] { DataItemViewItem.LinkStates.Active }, States(folder, item));
             SyncUntil(() => ServerItems("Title").Any(i => i.Values["Title"] == "Book the venue"));
             AttachMenu(item, false);
-            Assert.Empty(Links(folder, item));
+            Assert.Equal(new[] { DataItemViewItem.LinkStates.NotLinked }, States(folder, item));
+        }
+
+        static void Call(object target, Type type, string method, params object[] args)
+        {
+            type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        // The explorer pane on the folder as the host shows it (a form per ExplorerItemTypes match), then activated.
+        GridEdit Grid(Outlook.Folder folder, params object[] selection)
+        {
+            return host.Ui(() =>
+            {
+                var explorer = host.Outlook.ActiveExplorer();
+                explorer.CurrentFolder = folder;
+                explorer.Selection = new Outlook.Selection(selection);
+                var fi = forms.Items.Single(i => ((int)i.ExplorerItemTypes & (1 << (int)Outlook.OlItemType.olTaskItem)) != 0);
+                var form = (GridEdit)CreateForm(fi, null, explorer);
+                Show(form);
+                Call(form, typeof(Form), "OnActivated", EventArgs.Empty);
+                return form;
+            });
+        }
+
+        static List<string> Column(DataGridView grid, string header)
+        {
+            var c = grid.Columns.Cast<DataGridViewColumn>().Single(x => x.HeaderText == header && x.Visible);
+            return grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[c.Index].FormattedValue + "").ToList();
+        }
+
+        [Fact]
+        public void TheGridViewShowsEditsAndKeepsViewsOfTheFolder()
+        {
+            var folder = LinkTasks();
+            var budget = Task(folder, "Prepare budget");
+            var form = Grid(folder);
+            var grid = host.Ui(() => All<DataGridView>(form).Single());
+            host.Ui(() =>
+            {
+                var headers = grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => c.HeaderText).ToList();
+                Assert.Subset(new HashSet<string>(headers), new HashSet<string> { "Subject", "Due Date", "Assigned To", "Customer", "Effort (hours)", "Billable" });
+                var subjects = Column(grid, "Subject");
+                Assert.Equal(3, subjects.Count);
+                // An edited cell is committed when the pane is left.
+                var effort = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "Effort (hours)");
+                grid.Rows[subjects.IndexOf("Prepare budget")].Cells[effort.Index].Value = 9.5;
+                form.RaiseLeave();
+            });
+            SyncUntil(() => Server(1, "Effort") == "9.5");
+
+            // Views: saved as a new name, renamed, reset and deleted.
+            Func<string[]> views = () => host.Ui(() => All<RadDropDownButton>(form).Single().Items.Where(v => v.Tag != null).Select(v => v.Text).OrderBy(v => v).ToArray());
+            Action<string, Action> menu = (text, answer) => host.Ui(() =>
+            {
+                answer();
+                Call(All<RadDropDownButton>(form).Single().Items.Single(v => v.Text == text), typeof(RadItem), "PerformClick");
+                Application.DoEvents();
+            });
+            Action<string> name = value => WhenShown<InputDialog>(d => { d.Value = value; d.DialogResult = DialogResult.OK; });
+            Assert.Equal(new[] { "Default View" }, views());
+            var radGrid = host.Ui(() => All<RadGridView>(form).Single());
+            Func<string> sorted = () => host.Ui(() => string.Join(",", radGrid.SortDescriptors.Select(d => d.PropertyName)));
+            host.Ui(() => radGrid.SortDescriptors.Add(new SortDescriptor("Subject", System.ComponentModel.ListSortDirection.Descending)));
+            menu("Save view as...", () => name("Mine"));
+            WaitFor(() => views().Length == 2, 5);
+            Assert.Equal(new[] { "Default View", "Mine" }, views());
+            menu("Mine", () => { });
+            Assert.Equal("Subject", sorted());
+            menu("Rename view...", () => name("Ours"));
+            WaitFor(() => views().Contains("Ours"), 5);
+            Assert.Equal(new[] { "Default View", "Ours" }, views());
+            var captions = new List<string>();
+            menu("Reset view", () => Answer(DialogResult.Yes, captions));
+            Assert.Equal("", sorted());
+            menu("Delete view", () => Answer(DialogResult.Yes, captions));
+            WaitFor(() => views().Length == 1, 5);
+            Assert.Equal(new[] { "Reset view?", "Delete view?" }, captions);
+
+            // Limit to selection, and a double-click on a row header opens that row's item.
+            var review = Task(folder, "Review contract");
+            host.Ui(() =>
+            {
+                host.Outlook.ActiveExplorer().Selection = new Outlook.Selection(new[] { review });
+                All<RadCheckBox>(form).Single(c => c.Text == "Limit to selection").Checked = true;
+                Assert.Equal(new[] { "Review contract" }, Column(grid, "Subject"));
+                var doubleClick = (GridViewCellEventHandler)typeof(RadGridView).GetField("CellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(radGrid);
+                doubleClick(radGrid, new GridViewCellEventArgs(new GridViewRowHeaderColumn(), 0));
+                Assert.Same(review, host.Outlook.ActiveInspector().CurrentItem);
+            });
+        }
+
+        [Fact]
+        public void ThePeoplePickerOffersTheSiteUsersAndKeepsOneForASingleUserField()
+        {
+            var folder = LinkTasks();
+            var item = Task(folder, "Prepare budget");
+            var picker = (PeoplePickerControl)Editors(Pane(Open(item)))["Assigned To:"];
+            var offered = new List<string>();
+            Action<string[]> pick = names => host.Ui(() =>
+            {
+                WhenShown<UserGroupSelector>(d =>
+                {
+                    var list = All<ListBox>(d).Single();
+                    offered = list.Items.Cast<object>().Select(u => list.GetItemText(u)).ToList();
+                    foreach (var n in names) list.SetSelected(offered.IndexOf(n), true);
+                    d.DialogResult = DialogResult.OK;
+                });
+                All<Button>(picker).Single(b => b.Text == "+1").PerformClick();
+            });
+            Func<string[]> chosen = () => host.Ui(() => picker.Users.Select(u => u.Name).ToArray());
+            Assert.Equal(new[] { "Alex Admin" }, chosen());
+            pick(new[] { "Beth Baker" });
+            Assert.Equal(new[] { "Alex Admin", "Beth Baker", "Carl Cole" }, offered);
+            Assert.Equal(new[] { "Alex Admin" }, chosen());
+            host.Ui(() =>
+            {
+                var remove = All<LinkLabel>(picker).Single(l => l.Text == "\u00d7");
+                Call(remove, typeof(LinkLabel), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(remove.Links[0]));
+            });
+            Assert.Empty(chosen());
+            Assert.False(host.Ui(() => item.Saved));
+            pick(new[] { "Carl Cole", "Beth Baker" });
+            Assert.Equal(new[] { "Beth Baker" }, chosen());
+            host.Ui(() => item.Save());
+            SyncUntil(() => Server(1, "AssignedTo") == "2;#Beth Baker");
+        }
+
+        [Fact]
+        public void SavingIsRefusedWithAMessageWhileARequiredFieldIsEmpty()
+        {
+            sp.AddField(TasksId, "<Field Type='Text' Name='Region' DisplayName='Region' Required='TRUE' SourceID='" + TasksId.ToString("B") + "' />", true);
+            sp.AddField(TasksId, "<Field Type='Number' Name='Budget' DisplayName='Budget' Required='TRUE' SourceID='" + TasksId.ToString("B") + "' />", true);
+            var folder = LinkTasks();
+            var item = Task(folder, "Order supplies");
+            var editors = Editors(Pane(Open(item)));
+            var captions = new List<string>();
+            Action save = () => host.Ui(() => { Answer(DialogResult.OK, captions); item.Save(); Application.DoEvents(); });
+            host.Ui(() => editors["Effort (hours):"].Text = "2");
+            save();
+            Assert.Equal(new[] { "Required field information missing" }, captions);
+            Assert.False(host.Ui(() => item.Saved));
+            host.Ui(() => editors["Region:"].Text = "North");
+            save();
+            Assert.Equal(2, captions.Count);
+            Assert.False(host.Ui(() => item.Saved));
+            host.Ui(() => { editors["Budget:"].Text = "120"; item.Save(); Application.DoEvents(); });
+            Assert.Equal(2, captions.Count);
+            Assert.True(host.Ui(() => item.Saved));
+        }
+
+        [Fact]
+        public void EachEditorGivesItsTypedValueAndTheListGetsItInItsOwnForm()
+        {
+            foreach (var f in MoreFields) sp.AddField(TasksId, f.Replace(" />", " SourceID='" + TasksId.ToString("B") + "' />"), true);
+            var folder = LinkTasks();
+            var item = Task(folder, "Order supplies");
+            var editors = Editors(Pane(Open(item)));
+            host.Ui(() =>
+            {
+                ((ComboBoxEdit)editors["Phase:"]).SelectedItem = "Build";
+                foreach (var c in ((CheckedComboBoxEdit)editors["Teams:"]).Properties.Items.Cast<CheckedListBoxItem>().Where(c => c.Description != "Blue"))
+                    c.CheckState = CheckState.Checked;
+                var review = (DateTimeControl)editors["Review:"];
+                review.Enabled = true;
+                review.DateTime.Value = new DateTime(2027, 1, 15);
+                ((CheckEdit)editors["Billable:"]).Checked = true;
+                editors["Effort (hours):"].Text = "7.5";
+                var data = ((ItemDataEditor)editors["Phase:"].Parent).GetTypedData();
+                Assert.Equal("Build", ((ChoiceValue)data["Phase"]).Choices.Single().Value);
+                Assert.Equal(new[] { "Red", "Green" }, ((ChoiceValue)data["Teams"]).Choices.Select(c => c.Value));
+                Assert.Equal(new DateTime(2027, 1, 15), ((DateTime)data["Review"]).Date);
+                Assert.Equal(true, data["Billable"]);
+                Assert.Equal(7.5m, data["Effort"]);
+                item.Save();
+            });
+            SyncUntil(() => Server(3, "Phase") == "Build");
+            Assert.Equal(new[] { "Red;#Green", "1", "7.5" }, new[] { Server(3, "Teams"), Server(3, "Billable"), Server(3, "Effort") });
+            Assert.StartsWith("2027-01-15", Server(3, "Review"));
+        }
+
+        [Fact]
+        public void UnlinkingLeavesTheItemAndTheListItemButNotTheLink()
+        {
+            var folder = LinkTasks();
+            var item = Task(folder, "Review contract");
+            var inspector = Open(item);
+            var button = new Core.RibbonControl { Id = "irShare", Context = inspector };
+            Action<bool> choose = tick => host.Ui(() =>
+            {
+                WhenShown<SourceSelectorDialog>(d => { All<CheckedListBox>(d).Single().SetItemChecked(0, tick); d.DialogResult = DialogResult.OK; });
+                host.Module.irShare_OnAction(button);
+                item.Save();
+            });
+            Assert.Equal(new[] { DataItemViewItem.LinkStates.Active }, States(folder, item));
+            choose(false);
+            WaitFor(() => States(folder, item).SequenceEqual(new[] { DataItemViewItem.LinkStates.NotLinked }), 5);
+            // The next sync (it brings a linked item's edit up) neither sends the unlinked item's edit nor deletes either side.
+            var budget = Task(folder, "Prepare budget");
+            host.Ui(() =>
+            {
+                item.Subject = "Review contract (local)";
+                item.Save();
+                budget.Subject = "Prepare the budget";
+                budget.Save();
+            });
+            SyncUntil(() => ServerItems("Title").Any(i => i.Values["Title"] == "Prepare the budget"));
+            Assert.Equal(3, host.Ui(() => folder.Items.Count));
+            Assert.Contains(ServerItems("Title"), i => i.Id == 2 && i.Values["Title"] == "Review contract");
+            choose(true);
+            WaitFor(() => States(folder, item).SequenceEqual(new[] { DataItemViewItem.LinkStates.Active }), 5);
         }
     }
 }

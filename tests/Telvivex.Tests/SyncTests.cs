@@ -64,14 +64,14 @@ namespace Telvivex.Tests
             });
         }
 
-        // The add-in's own early-run trigger (SyncManager.QueueSync), then wait until the folder shows what is expected.
+        // The add-in's own early-run trigger (SyncManager.QueueSync), then wait until what is expected shows.
         void SyncUntil(Func<bool> done, string what)
         {
             var manager = typeof(AddinModule).GetField("syncManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Module);
             for (int i = 0; i < 90; i++)
             {
                 if (i % 15 == 0) ((SyncManager)manager).QueueSync();
-                if (host.Ui(done)) return;
+                if (done()) return;
                 Thread.Sleep(1000);
             }
             Assert.True(false, "Sync did not bring: " + what);
@@ -113,7 +113,7 @@ namespace Telvivex.Tests
             var tasks = Link("Team Tasks", OlItemType.olTaskItem, TasksId, "Tasks");
             var events = Link("Team Calendar", OlItemType.olAppointmentItem, CalendarId, "Calendar");
             var contacts = Link("Team Contacts", OlItemType.olContactItem, ContactsId, "Contacts");
-            SyncUntil(() => tasks.Items.Count == 3 && events.Items.Count == 3 && contacts.Items.Count == 3, "all three lists");
+            SyncUntil(() => host.Ui(() => tasks.Items.Count == 3 && events.Items.Count == 3 && contacts.Items.Count == 3), "all three lists");
             host.Ui(() =>
             {
                 var budget = One<Redemption.RDOTaskItem>(tasks, "Prepare budget");
@@ -152,7 +152,7 @@ namespace Telvivex.Tests
 
             ServerChange(TasksId, SAPT.UpdateTask.Update, 2, "Title", "Review the contract", "Status", "Completed");
             ServerChange(TasksId, SAPT.UpdateTask.Delete, 3);
-            SyncUntil(() => tasks.Items.Count == 2 && Rdo(tasks).Any(t => t.Subject == "Review the contract"), "the server's change and deletion");
+            SyncUntil(() => host.Ui(() => tasks.Items.Count == 2 && Rdo(tasks).Any(t => t.Subject == "Review the contract")), "the server's change and deletion");
             Assert.Equal(Redemption.rdoTaskStatus.olTaskComplete, host.Ui(() => One<Redemption.RDOTaskItem>(tasks, "Review the contract").Status));
         }
 
@@ -161,7 +161,7 @@ namespace Telvivex.Tests
         {
             var tasks = Link("Team Tasks", OlItemType.olTaskItem, TasksId, "Tasks");
             var contacts = Link("Team Contacts", OlItemType.olContactItem, ContactsId, "Contacts");
-            SyncUntil(() => tasks.Items.Count == 3 && contacts.Items.Count == 3, "the lists");
+            SyncUntil(() => host.Ui(() => tasks.Items.Count == 3 && contacts.Items.Count == 3), "the lists");
 
             var file = Path.Combine(host.Folder, "minutes.txt");
             File.WriteAllText(file, "Minutes of the call.");
@@ -191,7 +191,43 @@ namespace Telvivex.Tests
             Assert.Equal("Prepare the budget", item1.Values["Title"]);
             Assert.Equal(0.75, double.Parse(item1.Values["PercentComplete"], System.Globalization.CultureInfo.InvariantCulture), 3);
             Assert.Equal("0", item1.Values["Attachments"]);
-            Assert.Equal(1, Rdo(tasks).Count(t => t.Subject == "Book the venue"));
+            Assert.Equal(1, host.Ui(() => Rdo(tasks).Count(t => t.Subject == "Book the venue")));
+        }
+
+        [Fact]
+        public void ConflictEndsWithTheServerEditAndTheResentLocalEdit()
+        {
+            var tasks = Link("Team Tasks", OlItemType.olTaskItem, TasksId, "Tasks");
+            SyncUntil(() => host.Ui(() => tasks.Items.Count == 3), "the list");
+            host.Ui(() =>
+            {
+                var budget = One<Redemption.RDOTaskItem>(tasks, "Prepare budget");
+                budget.Subject = "Prepare the Q2 budget";
+                budget.Save();
+            });
+            // The server's edit lands before the local one is sent: the upload meets a newer version.
+            ServerChange(TasksId, SAPT.UpdateTask.Update, 1, "PercentComplete", "0.9");
+            SyncUntil(() => ServerItem(TasksId, 1).Values["Title"] == "Prepare the Q2 budget"
+                && host.Ui(() => Rdo(tasks).OfType<Redemption.RDOTaskItem>().Any(t => t.Subject == "Prepare the Q2 budget" && t.PercentComplete == 90)), "both edits");
+            Assert.Equal("0.9", ServerItem(TasksId, 1).Values["PercentComplete"]);
+        }
+
+        [Fact]
+        public void SchemaFieldAddedOnTheServerReachesTheStoredSchema()
+        {
+            var tasks = Link("Team Tasks", OlItemType.olTaskItem, TasksId, "Tasks");
+            SyncUntil(() => host.Ui(() => tasks.Items.Count == 3), "the list");
+            var sc = host.Module.ControllerManager.GetSourceController(web, TasksId);
+            Func<bool> hasRegion = () => host.Module.AtxP.AtomicTx(atx => sc.GetRemoteSchema(atx)).ItemSchemas.Any(f => f.InternalName == "Region");
+            Assert.False(hasRegion());
+
+            sp.AddField(TasksId, "<Field Type='Choice' Name='Region' DisplayName='Region' Choices='North|South' SourceID='{4F1AEE7D-52F9-4643-897F-C5098FEA1F5A}' />");
+            // The sync cycle's download sees the changed list and marks the schema for update; the next schema
+            // refresh (SchemaSync's queued run, or the sync cycle's own on a stale schema) stores it.
+            host.Module.SchemaSync.QueueSync();
+            SyncUntil(hasRegion, "the new field");
+            var region = host.Module.AtxP.AtomicTx(atx => sc.GetRemoteSchema(atx)).ItemSchemas.Single(f => f.InternalName == "Region");
+            Assert.Equal(new[] { "North", "South" }, ((Obvirio.Telvivex.Schema.SP.ItemSchema.Choice)region).Options);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Telvivex.Tests
 
         public void Dispose()
         {
-            host.Ui(() => { foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f != null && !(f.GetType() == typeof(Form))).ToList()) f.Close(); });
+            host.Ui(() => { foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f.GetType() != typeof(Form)).ToList()) f.Close(); });
             host.Dispose();
         }
 
@@ -56,7 +56,7 @@ namespace Telvivex.Tests
             throw new TimeoutException("waited for " + typeof(T).Name + "; open: " + host.Ui(() => string.Join(", ", Application.OpenForms.OfType<Form>().Select(d => d.GetType().Name + " '" + d.Text + "' " + string.Join("|", d.Controls.OfType<Control>().Select(c => c.Text))))));
         }
 
-        T Page<T>(WizardForm f) where T : WizardPage { return Until(() => f.VisibleWizardPage as T); }
+        T Page<T>(WizardForm f) where T : WizardPage { return Until(() => f.VisibleWizardPage as T, 60); }
 
         void Act(WizardForm f, WizardActions a) { host.Ui(() => f.InitiateAction(a)); }
 
@@ -125,6 +125,7 @@ namespace Telvivex.Tests
                 Assert.Contains(settings.GetGeneralSettings().KnownSources, l => l.SourceGuid == source);
                 Assert.NotNull(host.Module.ControllerManager.GetSourceController(source));
             });
+            Until(() => ((Outlook.Folder)host.Outlook.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderTasks)).Items.Count >= 3 ? f : null, 60); // the link starts the sync: the three tasks arrive
         }
 
         Outlook.MailItem OpenedMail()

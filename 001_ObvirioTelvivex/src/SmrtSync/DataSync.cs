@@ -249,7 +249,9 @@ namespace Obvirio.Telvivex.SmrtSync
             else if ((da.Actions & ODT.DataItem.ActionFlags.Update) != 0)
             {
                 var uploadData = GetUploadData(atx, sc, da);
-                if (uploadData.Count > 0)
+                // An attachment change alone still needs the update: its attachments go up after
+                // the update result (UpdateAttachments).
+                if (uploadData.Count > 0 || !String.IsNullOrEmpty(da.AttUpsyncData))
                 {
                     Log.Verbose("Uploading: {0}/{1}", da.RemoteItemId, da.RemoteVersion);
                     ret = new SAPT.UpdateAction<long>
@@ -589,10 +591,11 @@ AND (DA.issues & @issueFlags) = 0";
             var normalizer = new DataNormalizer();
             var normalizedData = normalizer.NormalizeFromServer(schema, remoteItem.Values);
             var local = SourceController.DeserializeData(da.LocalData);
-            // Whatever local values still differ from the fresh server values are edits that were
-            // never uploaded. They stay in LocalData, and DataConflict is raised below. If nothing
+            // Local values that differ from the old server values are edits that were never
+            // uploaded (LocalData may hold the whole merged item); those that still differ from the
+            // fresh server values stay in LocalData, and DataConflict is raised below. If nothing
             // is left, LocalData becomes null and RemoteData alone is the item.
-            var diff = Util.DictionaryHelper.Subtract(local, normalizedData);
+            var diff = Util.DictionaryHelper.Subtract(Util.DictionaryHelper.Subtract(local, SourceController.DeserializeData(da.RemoteData)), normalizedData);
             if (diff.Count > 0)
             {
                 da.LocalData = SourceController.SerializeData(atx, diff);

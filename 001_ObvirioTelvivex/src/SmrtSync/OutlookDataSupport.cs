@@ -222,6 +222,7 @@ namespace Obvirio.Telvivex.SmrtSync
 				{SpFieldNames.Contact.WorkFaxNumber, item.BusinessFaxNumber},
 				{SpFieldNames.Contact.WorkAddress, item.BusinessAddressStreet},
 				{SpFieldNames.Contact.WorkCity, item.BusinessAddressCity},
+				{SpFieldNames.Contact.WorkProvince, item.BusinessAddressState},
 				{SpFieldNames.Contact.WorkCountry, item.BusinessAddressCountry},
 				{SpFieldNames.Contact.WorkZip, item.BusinessAddressPostalCode},
 				{SpFieldNames.Contact.Notes, ConvertRtfToSpMarkup(item.RTFBody)},

@@ -43,7 +43,7 @@ namespace Obvirio.Telvivex.UI.Wizards
         /// </summary>
         public void LaunchSharingUrlImport(Uri url)
         {
-            //MEND new ProtocolUrl.SharingDataSerializer().Deserialize(url);
+            new ProtocolUrl.SharingDataSerializer().Deserialize(url);
             Launch(new AddSourceTask.AddSourceTask(null) { InResourceString = url.ToString() });
         }
 
