@@ -526,8 +526,9 @@ namespace Obvirio.Telvivex.OutlookSupport
                 foreach (var time in lExceptionDates) {
                     try
                     {
-                        // GetOccurence expects the occurrence's local start time, not a UTC value.
-                        using (var _item = ComUtil.Transient(pattern.GetOccurence(time)))
+                        // GetOccurence expects the occurrence's local start time, not a UTC value:
+                        // the local date given plus the series' local start time.
+                        using (var _item = ComUtil.Transient(pattern.GetOccurence(time.Date + appt.Start.TimeOfDay)))
                         {
                             var item = (Redemption.RDOAppointmentItem)_item.RCW;
                             action(item, time);

@@ -2131,7 +2131,7 @@ SELECT DA.dataItemId as ID
                         => sc.GetRemoteSchema(atx));
                     if (schema.BaseType != RemoteSchema.RemoteBaseType.EventsList)
                     {
-                        return; // ignore the rest if we're not looking at Events
+                        continue; // only Events lists have category choices
                     }
 
                     Choice categoryChoice

@@ -570,7 +570,8 @@ namespace Obvirio.Telvivex.SmrtSync
 			{
 				// The item is saved here because its record key is needed for the evidence.
 				// Publishing can fail when an attachment cannot be saved, such as when a referenced stub
-				// file is no longer available; rethrowing would make the next upload fail on the same error.
+				// file is no longer available; rethrowing would make the next upload fail on the same error,
+				// so the unsaved item is deleted and reported as an Exception result.
 				try
 				{
 					item.set_Fields(PrSearchKey.Dasl, request.AssocKey);
@@ -581,6 +582,7 @@ namespace Obvirio.Telvivex.SmrtSync
 				catch
 				{
 					item.Delete();
+					return new UpdateResult { Status = ResultStatus.Exception, Request = request };
 				}
 			}
 

@@ -267,17 +267,14 @@ namespace Obvirio.Telvivex.SmrtSync
                 else
                 {
                     string[] days = new[] { "SU", "MO", "TU", "WE", "TH", "FR", "SA" };
-                    foreach (string day in days)
+                    // Every listed day goes into the mask, as the export writes them all.
+                    var listedDays = days.Where(day => OPTIONS.Contains(day.ToLower() + @"=""true""")).ToList();
+                    if (listedDays.Any())
                     {
-                        // Only the first matching day is used; any later day flags are ignored.
-                        if (OPTIONS.Contains(day.ToLower() + @"=""true"""))
-                        {
-                            rPattern.DayOfWeekMask = (int)this.GetDaysOfWeek(day);
-                            // Instance is set only on this single-day branch; the weekday and
-                            // weekend branches keep the pattern's existing Instance.
-                            rPattern.Instance = weekdayOfMonthValue;    // forth (4), first (1), and so on
-                            break;
-                        }
+                        rPattern.DayOfWeekMask = (int)this.GetDaysOfWeek(listedDays);
+                        // Instance is set only on this branch; the weekday and weekend branches
+                        // keep the pattern's existing Instance.
+                        rPattern.Instance = weekdayOfMonthValue;    // forth (4), first (1), and so on
                     }
                 }
             }
@@ -431,9 +428,12 @@ namespace Obvirio.Telvivex.SmrtSync
                     xPattern.Attributes.Append(CreateAttribute("month", Convert.ToString(recPattern.MonthOfYear), xDoc));
                     xPattern.Attributes.Append(CreateAttribute("day", Convert.ToString(recPattern.DayOfMonth), xDoc));
                     break;
-                // The Nth-weekday yearly type produces no pattern element, so <repeat> stays
-                // empty.
                 case rdoRecurrenceType.rdoRecursYearNth:
+                    xPattern = xDoc.CreateElement("yearlyByDay");
+                    xPattern = GetWeekdaysAttributeString(recPattern, xPattern, xDoc);
+                    xPattern.Attributes.Append(CreateAttribute("weekdayOfMonth", GetWeekdayOfMonthString(recPattern.Instance), xDoc));
+                    xPattern.Attributes.Append(CreateAttribute("month", Convert.ToString(recPattern.MonthOfYear), xDoc));
+                    xPattern.Attributes.Append(CreateAttribute("yearFrequency", Convert.ToString(recPattern.Interval), xDoc));
                     break;
             }
 
