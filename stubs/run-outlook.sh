@@ -9,7 +9,6 @@ SP=stubs/SharePoint/bin/Debug/net48/SharePointServer.exe
 for f in "$HOST" "$SP" "$ADDIN/Obvirio.Telvivex.dll"; do
   [ -f "$f" ] || echo "run-outlook.sh: $f is missing (run dotnet build Telvivex.sln)" >&2
 done
-export MONO_IOMAP=all
 mono "$SP" --port "${SHAREPOINT_PORT:-8642}" &
 SP_PID=$!
 trap 'kill $SP_PID 2>/dev/null' EXIT INT TERM
