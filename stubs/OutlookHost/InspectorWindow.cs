@@ -29,7 +29,7 @@ namespace OutlookHost
             [Outlook.OlItemType.olAppointmentItem] = new[] { "Subject", "Location", "Start", "End", "AllDayEvent", "Body" },
             [Outlook.OlItemType.olTaskItem] = new[] { "Subject", "StartDate", "DueDate", "Status", "Body" },
             [Outlook.OlItemType.olContactItem] = new[] { "FirstName", "MiddleName", "LastName", "CompanyName", "Email1Address", "Body" },
-            [Outlook.OlItemType.olMailItem] = new[] { "Subject", "Body" },
+            [Outlook.OlItemType.olMailItem] = new[] { "Subject", "HTMLBody", "Body" },
             [Outlook.OlItemType.olPostItem] = new[] { "Subject", "Body" },
         };
 
@@ -64,9 +64,9 @@ namespace OutlookHost
             foreach (var name in Fields[type])
             {
                 var p = item.GetType().GetProperty(name);
-                table.Controls.Add(new Label { Text = name, AutoSize = true, Anchor = name == "Body" ? AnchorStyles.Left | AnchorStyles.Top : AnchorStyles.Left });
+                table.Controls.Add(new Label { Text = name, AutoSize = true, Anchor = name.EndsWith("Body") ? AnchorStyles.Left | AnchorStyles.Top : AnchorStyles.Left });
                 table.Controls.Add(Editor(p));
-                table.RowStyles.Add(name == "Body" ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
+                table.RowStyles.Add(name.EndsWith("Body") ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
             }
             Controls.AddRange(new Control[] { table, formSplitter, formPane, toolbar });
             LoadFields();
@@ -112,7 +112,7 @@ namespace OutlookHost
             }
             else
             {
-                var t = new TextBox { Dock = DockStyle.Fill, Multiline = p.Name == "Body", ScrollBars = p.Name == "Body" ? ScrollBars.Vertical : ScrollBars.None };
+                var t = new TextBox { Dock = DockStyle.Fill, Multiline = p.Name.EndsWith("Body"), ScrollBars = p.Name.EndsWith("Body") ? ScrollBars.Vertical : ScrollBars.None };
                 load = () => { var v = (string)p.GetValue(item) ?? ""; if (t.Text != v) t.Text = v; };
                 store = () => p.SetValue(item, t.Text);
                 t.TextChanged += (s, e) => Store(store);

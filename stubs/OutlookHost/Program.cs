@@ -164,6 +164,7 @@ namespace OutlookHost
                 form = (ADXOlForm)Activator.CreateInstance(type, true);
                 form.TopLevel = false;
                 form.FormBorderStyle = FormBorderStyle.None;
+                form.AutoSize = false; // the region sizes the form; an AutoSize form fights the pane's docking (endless re-layout under Mono)
                 item.RegisterForm(form, inspector, explorer);
             });
             return form;

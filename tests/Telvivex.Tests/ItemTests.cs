@@ -304,6 +304,17 @@ namespace Telvivex.Tests
                 return t;
             });
             Assert.Empty(States(folder, item));
+            // Opened and closed before it is attached: the pane hides itself (no linked source) and closes with the inspector.
+            var inspector = Open(item);
+            var errors = new List<Exception>();
+            ThreadExceptionEventHandler caught = (s, e) => errors.Add(e.Exception);
+            host.Ui(() =>
+            {
+                Application.ThreadException += caught;
+                forms.Items.SelectMany(i => i.Forms).Where(f => f.InspectorObj == inspector).ToList().ForEach(f => f.Close());
+                Application.ThreadException -= caught;
+            });
+            Assert.Empty(errors);
             AttachMenu(item, true);
             Assert.Equal(new[] { DataItemViewItem.LinkStates.Active }, States(folder, item));
             SyncUntil(() => ServerItems("Title").Any(i => i.Values["Title"] == "Book the venue"));

@@ -198,7 +198,9 @@ namespace Obvirio.Telvivex.UI
 
         void this_FormClosed(object sender, FormClosedEventArgs e)
         {
-            RemoveHandlers();
+            // A form hidden in ADXBeforeFormShow (no context, or no linked source) never got a context.
+            if (context != null)
+                RemoveHandlers();
         }
 
         #endregion
@@ -518,7 +520,7 @@ namespace Obvirio.Telvivex.UI
         ItemDataEditor CreateNewItemDataEditor()
         {
             var editor = new ItemDataEditor();
-            editor.AutoSize = true;
+            editor.AutoSize = false; // its layout engine sets its height; docked AutoSize (preferred height 0) fought it endlessly under Mono
             editor.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             editor.Dock = DockStyle.Fill;
             editor.Location = new System.Drawing.Point(3, 3);
