@@ -54,6 +54,12 @@ namespace Telvivex.Tests
             });
         }
 
+        // The add-in's own sync engine; the tests queue its early run as a mapping change does.
+        internal Obvirio.Telvivex.SmrtSync.SyncManager SyncManager
+        {
+            get { return (Obvirio.Telvivex.SmrtSync.SyncManager)typeof(AddinModule).GetField("syncManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Module); }
+        }
+
         public string DataFolder { get { return Path.Combine(Folder, "data", "Obvirio", "ProperSync"); } }
 
         public T Ui<T>(Func<T> work) { return (T)window.Invoke(work); }

@@ -109,8 +109,7 @@ namespace Telvivex.Tests
         // The add-in's own early-run trigger (SyncManager.QueueSync), then wait until done holds on the UI thread.
         void SyncUntil(Func<bool> done)
         {
-            var manager = (SyncManager)typeof(AddinModule).GetField("syncManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Module);
-            manager.QueueSync();
+            host.SyncManager.QueueSync();
             WaitFor(() => host.Ui(done));
         }
 

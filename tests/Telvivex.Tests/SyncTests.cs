@@ -67,10 +67,9 @@ namespace Telvivex.Tests
         // The add-in's own early-run trigger (SyncManager.QueueSync), then wait until what is expected shows.
         void SyncUntil(Func<bool> done, string what)
         {
-            var manager = typeof(AddinModule).GetField("syncManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Module);
             for (int i = 0; i < 90; i++)
             {
-                if (i % 15 == 0) ((SyncManager)manager).QueueSync();
+                if (i % 15 == 0) host.SyncManager.QueueSync();
                 if (done()) return;
                 Thread.Sleep(1000);
             }
