@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -457,7 +457,12 @@ namespace Obvirio.Telvivex
 		public override void OnContextClosed(Office.Inspector inspector)
 		{
 			if (Item != null)
+			{
 				Item.Write -= item_Write;
+				// A save posted by item_Write that has not run yet (Save & Close) runs before the item is let go.
+				if (this.postPending && this.shouldSave)
+					AfterWritePosted();
+			}
 			base.OnContextClosed(inspector);
 		}
 

@@ -50,8 +50,9 @@ namespace OutlookHost
             item = (Outlook.ItemBase)inspector.CurrentItem;
             type = Host.ItemType(item);
             open.Add(this);
-            ((Outlook.InspectorEvents_10_Event)inspector).Close += OnInspectorClose;
             foreach (var fm in Host.FormsManagers) Host.Guard("ADXNewInspector", () => fm.RaiseNewInspector(inspector));
+            // Hooked after ADXNewInspector: the add-in's own Close handlers run before its forms close with the window.
+            ((Outlook.InspectorEvents_10_Event)inspector).Close += OnInspectorClose;
 
             Size = new Size(760, 640);
             var toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };

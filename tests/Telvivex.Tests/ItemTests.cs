@@ -206,7 +206,8 @@ namespace Telvivex.Tests
             var customers = new LookupValueAccess.ValueSetId(null, null, "{DBDFE68E-7465-4272-838D-B81CD9504B29}", "Title");
             WaitFor(() => host.Ui(() => host.Module.AtxP.AtomicTx(atx => new LookupValueAccess().GetValues(atx, site, customers).Any())));
             var item = Task(folder, "Prepare budget");
-            var pane = Pane(Open(item));
+            var inspector = Open(item);
+            var pane = Pane(inspector);
             var editors = Editors(pane);
             Assert.Equal(new[] { "Assigned To:PeoplePickerControl", "Customer:ComboBoxEdit", "Effort (hours):TextEdit", "Billable:CheckEdit",
                 "Region:TextEdit", "Notes:HtmlEditor", "Phase:ComboBoxEdit", "Teams:CheckedComboBoxEdit", "Review:DateTimeControl" },
@@ -221,7 +222,9 @@ namespace Telvivex.Tests
                 editors["Effort (hours):"].Text = "8";
                 editors["Region:"].Text = "North";
                 Assert.False(item.Saved);
-                item.Save();
+                // Save & Close: the write's posted save has not run yet when the inspector closes, then its pane.
+                inspector.Close(Outlook.OlInspectorClose.olSave);
+                pane.Close();
             });
             SyncUntil(() => Server(1, "Region") == "North");
             Assert.Equal("8", Server(1, "Effort"));
