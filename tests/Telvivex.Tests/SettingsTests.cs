@@ -357,6 +357,14 @@ namespace Telvivex.Tests
                 var pane = host.Ui(() => OpenOptionsPage(host, out page));
                 Assert.Equal("This evaluation has expired", host.Ui(() => Text(pane, "uxLicense")));
                 Close(host, page);
+                // A source mapped to a folder queues a schema sync, which leaves a stopped engine stopped.
+                page = host.Ui(() => OpenFolderPage(host, Default(host, Outlook.OlDefaultFolders.olFolderTasks)));
+                using (var answers = host.Ui(() => new Answers(AddTasksList())))
+                    host.Ui(() => Click(Pane(page), "uxAddConnection"));
+                host.Ui(() => page.DoApply());
+                Assert.NotNull(host.Ui(() => host.Module.ControllerManager.GetSourceController(new Uri(sp.Server.SiteUrl + "/"), TasksId)));
+                Assert.False(Running(host, "syncManager") || Running(host, "schemaSync"));
+                Close(host, page);
             }
         }
 

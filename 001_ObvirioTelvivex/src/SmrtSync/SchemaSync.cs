@@ -89,8 +89,8 @@ namespace Obvirio.Telvivex.SmrtSync {
       // finally block and schedules the short interval itself.
       fastQueue = true;
       // Try to avoid resuming the thread that's currently calling timer_Elapsed. We'll get checked again
-      // when that's done.
-      if (Monitor.TryEnter(timer)) {
+      // when that's done. Only a running timer is rescheduled: one never started stays stopped.
+      if (timer.Enabled && Monitor.TryEnter(timer)) {
         // This caller reschedules the timer itself, so the flag is cleared to keep the next run
         // from treating it as queued again.
         fastQueue = false;
