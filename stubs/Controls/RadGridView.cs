@@ -303,6 +303,12 @@ namespace Telerik.WinControls.UI
             Controls.Add(Grid);
             Grid.DataSource = binding;
             Grid.CellDoubleClick += (s, e) => CellDoubleClick?.Invoke(this, CellArgs(e.ColumnIndex, e.RowIndex));
+            // Mono raises CellDoubleClick for data cells only; a row header's is raised here with the row-header column.
+            Grid.MouseDoubleClick += (s, e) =>
+            {
+                var hit = Grid.HitTest(e.X, e.Y);
+                if (hit.Type == DataGridViewHitTestType.RowHeader) CellDoubleClick?.Invoke(this, CellArgs(-1, hit.RowIndex));
+            };
             Grid.CellValueChanged += (s, e) => { if (!rebinding && e.RowIndex >= 0 && e.ColumnIndex >= 0) CellValueChanged?.Invoke(this, CellArgs(e.ColumnIndex, e.RowIndex)); };
             Grid.CellEndEdit += (s, e) => CellEndEdit?.Invoke(this, CellArgs(e.ColumnIndex, e.RowIndex));
             Grid.RowValidated += (s, e) =>
@@ -345,7 +351,22 @@ namespace Telerik.WinControls.UI
         public object DataSource
         {
             get => binding.DataSource;
-            set { binding.DataSource = value; ApplyDescriptors(); }
+            set
+            {
+                if (binding.DataSource is DataTable old) old.ColumnChanging -= OnColumnChanging;
+                binding.DataSource = value;
+                if (value is DataTable table) table.ColumnChanging += OnColumnChanging;
+                ApplyDescriptors();
+            }
+        }
+
+        // Mono's DataGridView raises no CellParsing and stores a cell's typed text as it is: the column's parser turns
+        // it into the table column's type as the table raises ColumnChanging.
+        void OnColumnChanging(object sender, DataColumnChangeEventArgs e)
+        {
+            if (!(e.ProposedValue is string text) || e.Column.DataType == typeof(string)) return;
+            var v = Columns.FirstOrDefault(c => c.FieldName == e.Column.ColumnName)?.ParseText(text);
+            if (v != null) e.ProposedValue = v;
         }
 
         public GridViewRowInfo CurrentRow => Grid.CurrentRow == null ? null : new GridViewDataRowInfo(Grid.CurrentRow.DataBoundItem);

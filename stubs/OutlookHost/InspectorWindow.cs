@@ -143,11 +143,18 @@ namespace OutlookHost
             return ok && item.Saved;
         }
 
-        // Add-in Express creates the collection item's form unless ADXBeforeFormInstanceCreate cancels it.
+        // Add-in Express creates the collection item's form unless ADXBeforeFormInstanceCreate cancels it; a form of
+        // this inspector that hid itself is shown again (ADXBeforeFormShow anew).
         public void AddForm(ADXOlFormsCollectionItem fi)
         {
-            if (closed || fi.Forms.Any(f => f.InspectorObj == inspector && !f.IsDisposed)) return;
-            var form = Host.CreateForm(fi, inspector, null);
+            if (closed) return;
+            var form = fi.Forms.FirstOrDefault(f => f.InspectorObj == inspector && !f.IsDisposed);
+            if (form != null)
+            {
+                if (!form.Visible) ShowInPane(form);
+                return;
+            }
+            form = Host.CreateForm(fi, inspector, null);
             if (form == null) return;
             form.Dock = DockStyle.Fill;
             form.Enter += (s, e) => Host.Activate(form, true);
@@ -155,6 +162,11 @@ namespace OutlookHost
             form.FormClosed += (s, e) => { formPane.Controls.Remove(form); formPane.Visible = formSplitter.Visible = formPane.Controls.OfType<Form>().Any(f => f.Visible); };
             formPane.Height = Math.Max(160, Math.Min(form.Height, ClientSize.Height / 2));
             formPane.Controls.Add(form);
+            ShowInPane(form);
+        }
+
+        void ShowInPane(ADXOlForm form)
+        {
             formPane.Visible = formSplitter.Visible = true;
             if (!Host.ShowForm(form)) formPane.Visible = formSplitter.Visible = formPane.Controls.OfType<Form>().Any(f => f != form && f.Visible);
         }

@@ -45,8 +45,12 @@ namespace Telvivex.Tests
             sp.Start();
             host = new AddinHost();
             forms = host.Module.GetContainer().Components.OfType<ADXOlFormsManager>().Single();
-            // ApplyTo re-runs form creation for the inspector, as the host does.
-            forms.ApplyRequested += (fi, insp) => Show(CreateForm(fi, insp, null));
+            // ApplyTo re-runs form creation for the inspector, as the host does: a form that hid itself is shown again.
+            forms.ApplyRequested += (fi, insp) =>
+            {
+                var form = fi.Forms.FirstOrDefault(f => f.InspectorObj == insp && !f.IsDisposed);
+                if (form == null) Show(CreateForm(fi, insp, null)); else if (!form.Visible) Show(form);
+            };
         }
 
         public void Dispose()
@@ -127,12 +131,13 @@ namespace Telvivex.Tests
             return form;
         }
 
+        // As the host shows it: ADXBeforeFormShow may hide the form again.
         static void Show(ADXOlForm form)
         {
             if (form == null) return;
-            form.RaiseBeforeFormShow();
             form.Show();
-            form.RaiseAfterFormShow();
+            form.RaiseBeforeFormShow();
+            if (form.Visible) form.RaiseAfterFormShow();
         }
 
         // Opening an item: a new inspector (NewInspector), then its task-inspector forms created and shown.
@@ -260,6 +265,24 @@ namespace Telvivex.Tests
             choose(true);
             Assert.Equal("Notify Team (1/1)", label());
             Assert.NotNull(Pane(inspector));
+
+            // A new item that was never linked: its pane hid itself when it opened, and comes back when it is linked.
+            var venue = host.Ui(() =>
+            {
+                var t = (Outlook.TaskItem)folder.Items.Add();
+                t.Subject = "Book venue";
+                t.Save();
+                return t;
+            });
+            inspector = Open(venue);
+            button.Context = inspector;
+            Assert.Null(Pane(inspector));
+            Assert.Equal("Notify Team (0/1)", label());
+            choose(true);
+            Assert.Equal("Notify Team (1/1)", label());
+            Assert.NotNull(Pane(inspector));
+            host.Ui(() => venue.Save());
+            SyncUntil(() => ServerItems("Title").Any(i => i.Values["Title"] == "Book venue"));
         }
 
         // The states of every link the item's view item has.
@@ -354,6 +377,7 @@ namespace Telvivex.Tests
         [Fact]
         public void TheGridViewShowsEditsAndKeepsViewsOfTheFolder()
         {
+            sp.AddField(TasksId, MoreFields[2].Replace(" />", " SourceID='" + TasksId.ToString("B") + "' />"), true);
             var folder = LinkTasks();
             var budget = Task(folder, "Prepare budget");
             var form = Grid(folder);
@@ -367,9 +391,15 @@ namespace Telvivex.Tests
                 // An edited cell is committed when the pane is left.
                 var effort = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "Effort (hours)");
                 grid.Rows[subjects.IndexOf("Prepare budget")].Cells[effort.Index].Value = 9.5;
+                // A choice typed into its cell.
+                var phase = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "Phase");
+                grid.CurrentCell = grid.Rows[subjects.IndexOf("Review contract")].Cells[phase.Index];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "Build";
+                grid.EndEdit();
                 form.RaiseLeave();
             });
-            SyncUntil(() => Server(1, "Effort") == "9.5");
+            SyncUntil(() => Server(1, "Effort") == "9.5" && Server(2, "Phase") == "Build");
 
             // Views: saved as a new name, renamed, reset and deleted.
             Func<string[]> views = () => host.Ui(() => All<RadDropDownButton>(form).Single().Items.Where(v => v.Tag != null).Select(v => v.Text).OrderBy(v => v).ToArray());
@@ -406,8 +436,8 @@ namespace Telvivex.Tests
                 host.Outlook.ActiveExplorer().Selection = new Outlook.Selection(new[] { review });
                 All<RadCheckBox>(form).Single(c => c.Text == "Limit to selection").Checked = true;
                 Assert.Equal(new[] { "Review contract" }, Column(grid, "Subject"));
-                var doubleClick = (GridViewCellEventHandler)typeof(RadGridView).GetField("CellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(radGrid);
-                doubleClick(radGrid, new GridViewCellEventArgs(new GridViewRowHeaderColumn(), 0));
+                var header = grid.GetRowDisplayRectangle(0, false);
+                Call(grid, typeof(DataGridView), "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, grid.RowHeadersWidth / 2, header.Y + header.Height / 2, 0));
                 Assert.Same(review, host.Outlook.ActiveInspector().CurrentItem);
             });
         }
