@@ -292,7 +292,10 @@ namespace DevExpress.XtraEditors
         public XtraScrollableControl() { AutoScroll = true; }
     }
 
-    public class SimpleButton : Button { }
+    public class SimpleButton : Button
+    {
+        protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); StandIn.ButtonCaption.Paint(this, e); }
+    }
 
     public class TextEdit : TextBox
     {

@@ -25,6 +25,18 @@ namespace StandIn
         public static string FromPlain(string text) =>
             WebUtility.HtmlEncode(text ?? "").Replace("\r\n", "\n").Replace("\n", "<br>");
     }
+
+    // Mono's button draws no caption when the height inside its 4-pixel inset and its padding is less than a line of
+    // text (Windows draws it clipped); the stand-in buttons then draw it over the whole button.
+    static class ButtonCaption
+    {
+        internal static void Paint(ButtonBase button, PaintEventArgs e)
+        {
+            if (button.ClientSize.Height - button.Padding.Vertical - 8 >= button.Font.Height) return;
+            TextRenderer.DrawText(e.Graphics, button.Text, button.Font, button.ClientRectangle, button.Enabled ? button.ForeColor : SystemColors.GrayText,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
+        }
+    }
 }
 
 namespace Telerik.WinControls
@@ -101,6 +113,7 @@ namespace Telerik.WinControls.UI
         public RadElement RootElement { get; }
         public void BeginInit() { }
         public void EndInit() { }
+        protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); StandIn.ButtonCaption.Paint(this, e); }
     }
 
     public class RadTextBox : TextBox, ISupportInitialize
