@@ -68,6 +68,14 @@ namespace Telvivex.Tests
 
         public void Dispose()
         {
+            // The add-in has no shutdown of its own and its engines work on AddinModule.Active: they are stopped, so
+            // that they do not run into the next test's add-in.
+            foreach (var name in new[] { "syncManager", "schemaSync" })
+            {
+                var engine = Module == null ? null : typeof(AddinModule).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Module);
+                var timer = (System.Timers.Timer)engine?.GetType().GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(engine);
+                if (timer != null) lock (timer) timer.Enabled = false;
+            }
             try { Directory.Delete(Folder, true); } catch (Exception) { }
         }
     }
