@@ -57,7 +57,7 @@ namespace Telvivex.Tests
         // The add-in's own sync engine; the tests queue its early run as a mapping change does.
         internal Obvirio.Telvivex.SmrtSync.SyncManager SyncManager
         {
-            get { return (Obvirio.Telvivex.SmrtSync.SyncManager)typeof(AddinModule).GetField("syncManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Module); }
+            get { return Answers.Field<Obvirio.Telvivex.SmrtSync.SyncManager>(Module, "syncManager"); }
         }
 
         public string DataFolder { get { return Path.Combine(Folder, "data", "Obvirio", "ProperSync"); } }
@@ -72,8 +72,8 @@ namespace Telvivex.Tests
             // that they do not run into the next test's add-in.
             foreach (var name in new[] { "syncManager", "schemaSync" })
             {
-                var engine = Module == null ? null : typeof(AddinModule).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Module);
-                var timer = (System.Timers.Timer)engine?.GetType().GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(engine);
+                var engine = Module == null ? null : Answers.Field<object>(Module, name);
+                var timer = engine == null ? null : Answers.Field<System.Timers.Timer>(engine, "timer");
                 if (timer != null) lock (timer) timer.Enabled = false;
             }
             try { Directory.Delete(Folder, true); } catch (Exception) { }
