@@ -971,9 +971,9 @@ namespace Obvirio.Telvivex {
                 }
                 
                 selectableSources = this.GetSelectableSources(items.Select(sample => sample.FolderEntryID));
-                // A guid whose controller no longer exists maps to null, and that null goes into
-                // the set.
-                selectedSources = new HashSet<SourceController>(currentSources.Select(id => this.ControllerManager.GetSourceController(id)));
+                // A guid whose controller no longer exists maps to null, and that null is left
+                // out of the set.
+                selectedSources = new HashSet<SourceController>(currentSources.Select(id => this.ControllerManager.GetSourceController(id)).Where(sc => sc != null));
             } finally {
                 foreach(var item in items) {
                     item.Dispose();
