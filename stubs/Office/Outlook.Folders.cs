@@ -12,7 +12,7 @@ namespace Microsoft.Office.Interop.Outlook
     public enum OlViewType { olTableView = 0 }
     public enum OlViewSaveOption { olViewSaveOptionThisFolderEveryone = 0 }
     public enum OlTableContents { olUserItems = 0 }
-    public enum OlStorageIdentifierType { olIdentifyByEntryID = 1 }
+    public enum OlStorageIdentifierType { olIdentifyBySubject = 0, olIdentifyByEntryID = 1 }
     public enum OlSpecialFolders { olSpecialFolderAllTasks = 0 }
 
     public interface MAPIFolder

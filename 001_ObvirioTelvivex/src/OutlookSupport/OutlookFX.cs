@@ -320,7 +320,9 @@ namespace Obvirio.Telvivex.OutlookSupport
                 if (id.RecurrenceExceptionDate == null) {
                     return new RDOItemWrapper(item, null, null);
                 } else {
-                    return GetRdoExceptionItem(session, item, id.RecurrenceExceptionDate.Value);
+                    var master = item;
+                    item = null;
+                    return GetRdoExceptionItem(session, master, id.RecurrenceExceptionDate.Value);
                 }
             }
             catch
@@ -857,7 +859,7 @@ namespace Obvirio.Telvivex.OutlookSupport
             Func<Outlook.StorageItem, T> func)
         {
 
-            using (var _storage = ComUtil.Transient(folder.GetStorage(storageName, Outlook.OlStorageIdentifierType.olIdentifyByEntryID)))
+            using (var _storage = ComUtil.Transient(folder.GetStorage(storageName, Outlook.OlStorageIdentifierType.olIdentifyBySubject)))
             {
                 var storage = _storage.RCW;
                 // GetStorage returns an unsaved item when none exists. An empty EntryID marks it
@@ -1084,7 +1086,8 @@ namespace Obvirio.Telvivex.OutlookSupport
 
             // The AppointmentItem inspector apparently needs to	
             // materialize first in the Explorer view.
-            Outlook.InspectorsEvents_NewInspectorEventHandler newInspectorHandler =
+            Outlook.InspectorsEvents_NewInspectorEventHandler newInspectorHandler = null;
+            newInspectorHandler =
                 delegate(Outlook.Inspector ins)
                 {
                     // if the new inspector is an AppointmentItem, call the callback. otherwise, ignore it.
@@ -1094,6 +1097,8 @@ namespace Obvirio.Telvivex.OutlookSupport
                         // and released.
                         var item = r.CurrentItem as Outlook.AppointmentItem;
                         if (item != null) {
+                            ((Outlook.InspectorsEvents_Event)explorer.Application.Inspectors).NewInspector -=
+                                newInspectorHandler;
                             ((Outlook.InspectorsEvents_Event)explorer.Application.Inspectors).NewInspector +=
                                 newInspector;
 
