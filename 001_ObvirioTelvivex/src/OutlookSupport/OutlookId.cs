@@ -83,8 +83,10 @@ namespace Obvirio.Telvivex.OutlookSupport
 
         public override bool Equals(object obj) {
             try {
-                // A null or non-OutlookId argument makes the unboxing cast throw
-                // InvalidCastException, which gives false.
+                // A null argument gives false; a non-OutlookId argument makes the unboxing cast
+                // throw InvalidCastException, which gives false.
+                if (obj == null)
+                    return false;
                 return Equals((OutlookId) obj);
             }
             catch (InvalidCastException) {
