@@ -102,12 +102,12 @@ namespace Obvirio.Telvivex.OutlookSupport
         public static IOutlookItem Find(NameSpace session, OutlookId id)
         {
             var obj = OutlookFX.GetItem(session, id);
-            // Coerce already releases an unrecognized item it was given with ownership, so the
-            // release below then runs on an already-cleared reference.
+            // Coerce already releases an unrecognized item it was given with ownership, so only
+            // the local reference is cleared below.
             var item = OutlookItem.Coerce(obj, true);
             if (item == null)
             {
-                ComUtil.ComRelease(ref obj);
+                obj = null;
                 return null;
             }
             return item;
@@ -378,7 +378,7 @@ namespace Obvirio.Telvivex.OutlookSupport
         /// </summary>
         public override void Save() { OnBeforeSave(); proxy.Save(); }
         public virtual void OnBeforeSave() { /* NOOP */ }
-        public override IOutlookItem Copy() { return OutlookItem.Take(proxy.Copy()); }
+        public override IOutlookItem Copy() { return proxy.Copy(); }
         public override void Delete() { proxy.Delete(); }
         public override void Display() { proxy.Display(); }
         public override event ItemEvents_10_WriteEventHandler Write { add { proxy.Write += value; } remove { proxy.Write -= value; } }
