@@ -52,9 +52,10 @@ namespace Obvirio.Telvivex.OutlookSupport {
         }
 
         public override bool Equals(object obj) {
+            if ( obj == null ) { return false; }
             try {
-                // Casting null or another type throws InvalidCastException, which becomes false; a
-                // boxed OutlookRecId unboxes and compares.
+                // Null gives false; casting another type throws InvalidCastException, which becomes
+                // false; a boxed OutlookRecId unboxes and compares.
                 var other = (OutlookRecId)obj;
                 return this.Equals(other);
             } catch ( InvalidCastException ) {
