@@ -262,6 +262,7 @@ namespace Obvirio.Telvivex.RemoteAccess
 
                         // Every 401 or 403 path that does not throw loops back here; the attempt
                         // counter bounds the loop.
+                        response.Close();
                         continue;
                     }     
                     // Other HTTP errors are not retried.
