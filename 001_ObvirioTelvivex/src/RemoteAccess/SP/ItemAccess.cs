@@ -591,7 +591,12 @@ namespace Obvirio.Telvivex.RemoteAccess.SP
                 {
                     // Results are matched by BatchId rather than by list position, so a result
                     // that failed to parse (BatchId -1) never matches any action.
-                    var status = statuses.FirstOrDefault(s => s.BatchId == batchId);
+                    var status = statuses.FirstOrDefault(s => s.BatchId == batchId)
+                                 ?? new UpdateStatus
+                                        {
+                                            BatchId = batchId,
+                                            ErrorCode = UpdateStatus.ErrorCodes.InternalError,
+                                        };
                     results.Add(new UpdateResult<T>()
                                     {
                                         Action = item,
@@ -623,7 +628,7 @@ namespace Obvirio.Telvivex.RemoteAccess.SP
                                                                      // stale copy. Zero means no version check. Only the
                                                                      // Update case attaches it.
                                                                      XElement hidden = (item.Version != 0) ?
-                                                                         new XElement("Field", new XAttribute("Name", "owshiddenversion"), item.Version) :
+                                                                         new XElement(SP + "Field", new XAttribute("Name", "owshiddenversion"), item.Version) :
                                                                          null;
                                                                      switch (item.Task)
                                                                      {
