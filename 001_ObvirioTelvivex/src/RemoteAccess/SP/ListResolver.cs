@@ -57,7 +57,7 @@ namespace Obvirio.Telvivex.RemoteAccess.SP
                // part before _layouts is the web, and the query value is the list GUID, possibly
                // URL-encoded with braces.
                var match   = Regex.Match(page, 
-                     @"\bhref=""(?<web>[^""]*/_layouts)/[^""]*[?]List=(?<guid>[{}0-9A-F%]+)", 
+                     @"\bhref=""(?<web>[^""]*/_layouts)/[^""]*[?]List=(?<guid>[{}0-9A-F%-]+)", 
                      RegexOptions.IgnoreCase            | 
                      RegexOptions.IgnorePatternWhitespace );
 
