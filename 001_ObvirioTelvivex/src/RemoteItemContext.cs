@@ -235,7 +235,8 @@ namespace Obvirio.Telvivex
 							foreach (var sourceGuid in ModelAccess.ConnectedSources(atx, vi))
 							{
 								var sc = ControllerManager.GetSourceController(sourceGuid);
-								targetSources.Add(sc);
+								if (sc != null)
+									targetSources.Add(sc);
 							}
 						});
 					}
