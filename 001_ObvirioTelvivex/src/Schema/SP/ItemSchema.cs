@@ -106,10 +106,10 @@ namespace Obvirio.Telvivex.Schema.SP
 		public class Boolean : ItemSchema
 		{
 			/// <summary>
-			/// Reports ItemType.Number, not a boolean kind, so code that switches on ItemType
-			/// treats these fields as numbers.
+			/// Reports ItemType.Boolean, so code that switches on ItemType treats these fields
+			/// as booleans.
 			/// </summary>
-			public override ItemType ItemType { get { return ItemType.Number; } }
+			public override ItemType ItemType { get { return ItemType.Boolean; } }
 			/// <summary>
 			/// The defaultValue argument is not stored. Any default lives in RawDefaultValue.
 			/// </summary>
