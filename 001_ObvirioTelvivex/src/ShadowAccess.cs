@@ -103,6 +103,8 @@ namespace Obvirio.Telvivex
 
         readonly object _credentialLock = new object();
 
+        readonly object _credentialRequestLock = new object();
+
         /// <summary>
         /// One cache per realm name, kept for the life of this object; read and write it only under
         /// _credentialLock.
@@ -142,7 +144,7 @@ namespace Obvirio.Telvivex
         {
             // Credential requests arriving from other threads are taken one at a time under this
             // lock.
-            lock (_credentialLock)
+            lock (_credentialRequestLock)
             {
                 // Jump to the main thread
                 OutlookContext.Send(() => { GetCredentials(sender, args); });

@@ -432,10 +432,10 @@ namespace Telvivex.Tests
         }
 
         // The connection layer the SharePoint accesses share (ShadowAccess's ConnAgent), against AuthServer below.
-        static Task<string> Fetch(AddinHost host, AuthServer server)
+        static Task<string> Fetch(AddinHost host, AuthServer server, string path = "sites/team/Lists/Tasks/AllItems.aspx")
         {
             var agent = host.Ui(() => host.Module.ConnectionAgent);
-            var uri = new Uri(server.Url + "sites/team/Lists/Tasks/AllItems.aspx");
+            var uri = new Uri(server.Url + path);
             var realm = new BasicAuthRealm { Path = new Uri(server.Url + "sites/team/") };
             return Task.Run(() => agent.GetResource(new ConnAgent.Resource { Uri = uri, BaseUri = uri, AuthRealm = realm }));
         }
@@ -445,11 +445,15 @@ namespace Telvivex.Tests
         {
             using (var host = new AddinHost())
             using (var server = new AuthServer(false))
+            using (var other = new AuthServer(true))
             {
                 string message = null;
+                var otherAnswered = false;
                 using (var answers = host.Ui(() => new Answers(On<Form>(f =>
                 {
                     message = f.Controls.OfType<Label>().First().Text;
+                    // A request to another server goes through while the dialog asks.
+                    otherAnswered = Fetch(host, other, "_login").Wait(5000);
                     var boxes = f.Controls.OfType<TextBox>().ToList();
                     boxes[0].Text = @"TEAM\beth";
                     boxes[1].Text = "secret";
@@ -463,6 +467,7 @@ namespace Telvivex.Tests
                 }
                 Assert.Equal(server.Url + "sites/team/Lists/Tasks/AllItems.aspx", message);
                 Assert.Equal(@"TEAM\beth", server.Users.Last());
+                Assert.True(otherAnswered);
             }
         }
 
