@@ -212,9 +212,12 @@ namespace Obvirio.Telvivex.SmrtSync
         /// </summary>
         public SourceController GetSourceController(Uri webUrl, Guid listGuid)
         {
-            return this.sourceControllers
-                .Select(pair => pair.Value)
-                   .FirstOrDefault(sc => sc.WebUrl == webUrl && sc.ListId == listGuid);
+            lock (this._lock)
+            {
+                return this.sourceControllers
+                    .Select(pair => pair.Value)
+                       .FirstOrDefault(sc => sc.WebUrl == webUrl && sc.ListId == listGuid);
+            }
         }
 
         /// <summary>
@@ -222,9 +225,12 @@ namespace Obvirio.Telvivex.SmrtSync
         /// </summary>
         public SourceController GetSourceController(Guid sourceGuid)
         {
-            return this.sourceControllers
-                .Select(pair => pair.Value)
-                   .FirstOrDefault(sc => sc.SourceGuid == sourceGuid);
+            lock (this._lock)
+            {
+                return this.sourceControllers
+                    .Select(pair => pair.Value)
+                       .FirstOrDefault(sc => sc.SourceGuid == sourceGuid);
+            }
         }
 
         public bool RemoveFolderController(FolderController fc)
