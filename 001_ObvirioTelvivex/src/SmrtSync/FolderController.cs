@@ -1474,11 +1474,14 @@ SELECT DA.dataItemId as ID
                         .ToArray()
                         .MergeLeft();
 
+            List<string> cats = new List<string>();
             foreach (DataItem da in dataItems)
             {
-                List<string> cats = new List<string>();
-
-                SourceController sc = scMap[da.SourceGuid];
+                SourceController sc;
+                if (!scMap.TryGetValue(da.SourceGuid, out sc))
+                {
+                    continue;
+                }
                 FolderSourceSettings fsSettings
                         = SettingManager.GetFolderSourceSettings(
                                                 FolderId, sc.SourceGuid);
@@ -1493,9 +1496,10 @@ SELECT DA.dataItemId as ID
                         cats.AddRange(OutlookFX.SplitCategories(category));
                     }
                 }
+            }
+            if (dataItems.Any())
                 merged[SpFieldNames.Calendar.Category]
                         = OutlookFX.CombineCategories(cats);
-            }
 
             // Each data item's download data is prefixed with ";#". For example, items "a" and "b"
             // give ";#a;#b". No data items give "".
