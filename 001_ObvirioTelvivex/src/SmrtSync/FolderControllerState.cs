@@ -45,6 +45,7 @@ namespace Obvirio.Telvivex.SmrtSync
         [DataContract(Namespace = "http://vendor.example/dc/FolderController", Name = "Features")]
         public enum Feature
         {
+            [EnumMember]
             None,
             /// <summary>
             /// Translate using new evidentiary logic
