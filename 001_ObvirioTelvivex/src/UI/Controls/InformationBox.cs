@@ -34,6 +34,7 @@ namespace Obvirio.Telvivex.UI.Controls
                 if (String.IsNullOrEmpty(value)) { Visible = false; }
                 else { Visible = true; }
                 uxLabel.Text = message;
+                uxLabel.Links.Clear();
                 ResizeLabel();
             }
         }
