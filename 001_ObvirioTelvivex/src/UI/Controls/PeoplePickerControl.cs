@@ -99,8 +99,8 @@ namespace Obvirio.Telvivex.UI.Controls
 
 				// Existing users come first, so when the merged list exceeds MaxSelection the
 				// newest picks are dropped: with 2 chosen, 3 new and MaxSelection 4, only the
-				// first 2 new are kept. A MaxSelection of zero or less clears the selection.
-				Users = cur_users.Take(MaxSelection).ToList();
+				// first 2 new are kept. A MaxSelection of zero or less means no limit.
+				Users = (MaxSelection > 0 ? cur_users.Take(MaxSelection) : cur_users).ToList();
 			}
 		}
 	}
