@@ -115,7 +115,7 @@ namespace Obvirio.Telvivex.UI.Controls
 				// added.
 				int newHeight = prev_dispRectLoc.Y + parent.Padding.Bottom;
 
-				parent.Width = prev_dispRect.Width;
+				parent.Width = prev_dispRect.Width + parent.Padding.Horizontal + (parent.Width - parent.ClientSize.Width);
 				parent.Height = newHeight;
 
 				// Returns true only when the size differs from the previous pass; the -1 start
