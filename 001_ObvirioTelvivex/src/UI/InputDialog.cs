@@ -30,7 +30,7 @@ namespace Obvirio.Telvivex.UI {
             uxOK.Text = options.ActionButtonLabel ?? uxOK.Text;
             Mode = options.InputMode;
             uxDropdownInput.Visible = Mode == Options.InputModes.Dropdown;
-            uxTextInput.Visible = Mode == Options.InputModes.Text;
+            uxTextInput.Visible = Mode != Options.InputModes.Dropdown;
             if ( Mode == InputDialog.Options.InputModes.Dropdown ) {
                 // Selections are only read in Dropdown mode, so Text mode may leave them null.
                 uxDropdownInput.Items.AddRange(options.Selections);
