@@ -649,10 +649,12 @@ namespace Obvirio.Telvivex.UI
                 this.suppressChanges = true;
                 this.FolderInfo = info;
 
-                // Removing the controls does not dispose them.
+                // Removed controls are disposed.
                 while (this.Controls.Count > 0)
                 {
+                    Control removed = this.Controls[0];
                     this.Controls.RemoveAt(0);
+                    removed.Dispose();
                 }
 
                 // The flag is raised only around the data import and form build. It is not reset
@@ -989,11 +991,9 @@ namespace Obvirio.Telvivex.UI
                                 // wins.
                                 foreach (var item in items.Cast<LookupItem>())
                                 {
-                                    // Selections is used here without the null check above, so a
-                                    // value with no selections relies on that collection being
-                                    // non-null.
+                                    // A value with no selections collection selects nothing.
                                     var selectionEntry = value.Selections;
-                                    if (selectionEntry.FirstOrDefault(s => s.Key == item.LookupKey) != null)
+                                    if (selectionEntry != null && selectionEntry.FirstOrDefault(s => s.Key == item.LookupKey) != null)
                                     {
                                         selectField.SelectedItem = item;
                                     }
@@ -1337,6 +1337,7 @@ namespace Obvirio.Telvivex.UI
             
                 // A fresh action list replaces the old one before the editors are rebuilt.
                 this.Actions = new List<IItemAction>();
+                this.EditorRows = new List<EditRow>();
 
             var builder = new Builder();
 
