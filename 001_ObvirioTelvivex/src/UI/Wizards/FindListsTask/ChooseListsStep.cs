@@ -84,6 +84,8 @@ namespace Obvirio.Telvivex.UI.Wizards.FindListsTask
             
             this.uxAvailableLists.Groups.Add(new ListViewGroup(ExistingGroupName, ExistingGroupName));
             this.uxAvailableLists.Groups.Add(new ListViewGroup(NewGroupName, NewGroupName));
+            this.uxSelectAll.Checked = false;
+            this.OutSelectedTaskLists = null;
 
 
             // Connection state is looked up against the default Tasks folder, so a list counts as
@@ -159,6 +161,7 @@ namespace Obvirio.Telvivex.UI.Wizards.FindListsTask
         {
             uxAvailableLists.Items.Clear();
             uxAvailableLists.Groups.Clear();
+            uxAvailableLists.Columns.Clear();
 
             this.uxAvailableLists.View = System.Windows.Forms.View.Details;
             this.uxAvailableLists.AllowColumnReorder = true;
