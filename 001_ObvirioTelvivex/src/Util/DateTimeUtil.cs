@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Obvirio.Telvivex.Util
 {
@@ -72,7 +73,7 @@ namespace Obvirio.Telvivex.Util
                 format2 = "HH:mm:ss.fffffff";
             }
             var format = format1 + "T" + format2 + format3;
-            return value.ToString(format);
+            return value.ToString(format, CultureInfo.InvariantCulture);
         }
     }
 }
