@@ -253,9 +253,8 @@ namespace Obvirio.Telvivex.Util
                 theAsyncResult.AsyncWaitHandle.Close();
               }
             }
-            // Nothing is posted when the matching handler is null, so Done never fires in that
-            // case either.
-            if ((!cancelled && onSuccess != null) || (cancelled && onCancel != null))
+            // Nothing is posted when both the matching handler and Done are null.
+            if ((!cancelled && onSuccess != null) || (cancelled && onCancel != null) || onDone != null)
             {
               ICallbackContext cbCtxt = cbContext ?? DefaultContext;
               if (onSuccCallback == null)
@@ -301,7 +300,7 @@ namespace Obvirio.Telvivex.Util
                 failCancelled = isCancelled;
               }
             }
-            if ((!failCancelled && onFailure != null) || (failCancelled && onCancel != null))
+            if ((!failCancelled && onFailure != null) || (failCancelled && onCancel != null) || onDone != null)
             {
               ICallbackContext cbCtxt = cbContext ?? DefaultContext;
               if (onFailCallback == null)
