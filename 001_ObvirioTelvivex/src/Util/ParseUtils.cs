@@ -172,6 +172,7 @@ namespace Obvirio.Telvivex.Util {
         }
 
         public DateTime? ReadAsUtcSafe(string dateStr) {
+            if (dateStr == null) { return null; }
             try {
                 DateTime res = DateTime.Parse(dateStr);
                 return res.ToUniversalTime();
