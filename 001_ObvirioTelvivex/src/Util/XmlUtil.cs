@@ -66,7 +66,7 @@ namespace Obvirio.Telvivex.Util {
 			if(str == null || str.Length == 0)
 				return null;
 			var dcs = new DataContractSerializer(typeof(T), knownTypes);
-			var reader = XmlDictionaryReader.CreateTextReader(new UTF8Encoding().GetBytes(str), new XmlDictionaryReaderQuotas());
+			var reader = XmlDictionaryReader.CreateTextReader(new UTF8Encoding().GetBytes(str), XmlDictionaryReaderQuotas.Max);
 			return dcs.ReadObject(reader, true) as T;
 		}
 
@@ -162,10 +162,10 @@ namespace Obvirio.Telvivex.Util {
 					// BinaryDCS is checked first, so a byte carrying both format bits is read as
 					// binary.
 					if(((opts & BlobOptions.BinaryDCS) != 0)) {
-						var reader = XmlDictionaryReader.CreateBinaryReader(mss, new XmlDictionaryReaderQuotas());
+						var reader = XmlDictionaryReader.CreateBinaryReader(mss, XmlDictionaryReaderQuotas.Max);
 						return dcs.ReadObject(reader, true);
 					} else if(((opts & BlobOptions.TextDCS) != 0)) {
-						var reader = XmlDictionaryReader.CreateTextReader(mss, new XmlDictionaryReaderQuotas());
+						var reader = XmlDictionaryReader.CreateTextReader(mss, XmlDictionaryReaderQuotas.Max);
 						return dcs.ReadObject(reader, true);
 					} else
 						throw new Exception("invalid blob options");
