@@ -14,9 +14,9 @@ namespace Obvirio.Telvivex.DA {
 		{
 			// this has to work on Mono and on Windows
 			String codeBase = baseType.Assembly.CodeBase;
-			// Strips a leading "file:\" left by GetDirectoryName on the CodeBase URI, so the
-			// result can be used as a plain path. Other forms of the prefix are left as they are.
-			string dataPath = Regex.Replace(Path.GetDirectoryName(codeBase), @"^file:\\", "");
+			// Strips a leading "file:\" (Windows) or "file:" before a "/" (Mono) left by
+			// GetDirectoryName on the CodeBase URI, so the result can be used as a plain path.
+			string dataPath = Regex.Replace(Path.GetDirectoryName(codeBase), @"^file:\\?", "");
 			return dataPath;
 		}
 
