@@ -53,7 +53,7 @@ namespace Obvirio.Telvivex.DA
 		{
 			var cmd = conn.CreateCommand();
 
-			cmd.CommandText = "pragma table_info(@table)";
+			cmd.CommandText = "select * from pragma_table_info(@table)";
 			cmd.Parameters.Add( new SQLiteParameter ("@table", table) );
 
 			var results = new List<ColumnInfo>();
