@@ -105,13 +105,16 @@ namespace Obvirio.Telvivex.DA
             var existing = Find(example, oh);
             if (existing.Count() == 0)
             {
-                // Default values override the example's values for the same column, e.g. a default
-                // name replaces the example's name.
+                // The example's values take precedence over default values for the same column, e.g.
+                // the example's name is kept over a default name.
                 var assignedValues = new Dictionary<string, object>(example.AssignedValues);
                 var defaultExample = defaultFn();
                 foreach (var pair in defaultExample.AssignedValues)
                 {
-                    assignedValues[pair.Key] = pair.Value;
+                    if (!assignedValues.ContainsKey(pair.Key))
+                    {
+                        assignedValues[pair.Key] = pair.Value;
+                    }
                 }
 
                 // Reads the row back so that the returned object carries its OID and the stored
