@@ -4,7 +4,7 @@
 # --store <file> (default ~/.local/share/OutlookHost/store.dat). SHAREPOINT_PORT sets the SharePoint port (8642).
 cd "$(dirname "$0")/.." || exit 1
 HOST=stubs/OutlookHost/bin/Debug/net48/OutlookHost.exe
-ADDIN=001_ObvirioTelvivex/bin/Debug/net48
+ADDIN=ObvirioTelvivex/bin/Debug/net48
 SP=stubs/SharePoint/bin/Debug/net48/SharePointServer.exe
 for f in "$HOST" "$SP" "$ADDIN/Obvirio.Telvivex.dll"; do
   [ -f "$f" ] || echo "run-outlook.sh: $f is missing (run dotnet build Telvivex.sln)" >&2
