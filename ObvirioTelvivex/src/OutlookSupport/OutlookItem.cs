@@ -102,12 +102,11 @@ namespace Obvirio.Telvivex.OutlookSupport
         public static IOutlookItem Find(NameSpace session, OutlookId id)
         {
             var obj = OutlookFX.GetItem(session, id);
-            // Coerce already releases an unrecognized item it was given with ownership, so only
-            // the local reference is cleared below.
+            // Coerce already releases an unrecognized item it was given with ownership, so nothing
+            // is left to release here.
             var item = OutlookItem.Coerce(obj, true);
             if (item == null)
             {
-                obj = null;
                 return null;
             }
             return item;
