@@ -91,6 +91,26 @@ namespace Telvivex.Tests
             Assert.False(parser.ParseRecurrenceIntoPattern("<recurrence><rule><repeat/></rule></recurrence>", again.GetRecurrencePattern()));
         }
 
+        [Fact]
+        public void WeekdayOrdinalsAndDaysPastTheMonthEndKeepTheirWeekAndMonth()
+        {
+            Func<string, string> rule = repeat => "<recurrence><rule><repeat>" + repeat.Replace('\'', '"') + "</repeat><repeatForever>FALSE</repeatForever></rule></recurrence>";
+            var parser = new RecurrenceParser();
+            foreach (var repeat in new[] { "<yearlyByDay weekday='TRUE' weekdayOfMonth='second' month='3' yearFrequency='1' />",
+                "<monthlyByDay weekend_day='TRUE' weekdayOfMonth='third' monthFrequency='1' />" })
+            {
+                var item = Appointment();
+                Assert.True(parser.ParseRecurrenceIntoPattern(rule(repeat), item.GetRecurrencePattern()));
+                Assert.Equal(repeat.Contains("second") ? 2 : 3, item.GetRecurrencePattern().Instance);
+            }
+            // Day 31 of each month on an appointment in February starts on February's last day.
+            var monthly = Appointment();
+            monthly.StartUTC = new DateTime(2024, 2, 10, 9, 0, 0);
+            monthly.EndUTC = new DateTime(2024, 2, 10, 10, 0, 0);
+            Assert.True(parser.ParseRecurrenceIntoPattern(rule("<monthly monthFrequency='1' day='31' />"), monthly.GetRecurrencePattern()));
+            Assert.Equal(new DateTime(2024, 2, 29), monthly.GetRecurrencePattern().PatternStartDate);
+        }
+
         const string BuiltIn = "http://schemas.microsoft.com/sharepoint/v3";
 
         static RemoteSchema Schema(int template, string fields)

@@ -207,8 +207,8 @@ namespace Obvirio.Telvivex.SmrtSync
                     rPattern.DayOfMonth = byDay;
                     // Moves the start date within its month so it falls on the rule's day. For
                     // example, a start on the 10th with day="3" gives AddDays(-7), landing on the
-                    // 3rd.
-                    rPattern.PatternStartDate = rPattern.PatternStartDate.AddDays(byDay - rPattern.PatternStartDate.Day);
+                    // 3rd. A day past the month's end, such as 31 in February, lands on its last day.
+                    rPattern.PatternStartDate = rPattern.PatternStartDate.AddDays(Math.Min(byDay, DateTime.DaysInMonth(rPattern.PatternStartDate.Year, rPattern.PatternStartDate.Month)) - rPattern.PatternStartDate.Day);
                 }
 
                 if (FREQ.Equals("YEARLY"))
@@ -259,10 +259,12 @@ namespace Obvirio.Telvivex.SmrtSync
                     // 62 is the Monday to Friday bits (2+4+8+16+32). 65 below is Sunday plus
                     // Saturday (1+64).
                     rPattern.DayOfWeekMask = 62;
+                    rPattern.Instance = weekdayOfMonthValue;
                 }
                 else if (OPTIONS.Contains(@"weekend_day=""true"""))
                 {
                     rPattern.DayOfWeekMask = 65;
+                    rPattern.Instance = weekdayOfMonthValue;
                 }
                 else
                 {
@@ -272,8 +274,6 @@ namespace Obvirio.Telvivex.SmrtSync
                     if (listedDays.Any())
                     {
                         rPattern.DayOfWeekMask = (int)this.GetDaysOfWeek(listedDays);
-                        // Instance is set only on this branch; the weekday and weekend branches
-                        // keep the pattern's existing Instance.
                         rPattern.Instance = weekdayOfMonthValue;    // forth (4), first (1), and so on
                     }
                 }
