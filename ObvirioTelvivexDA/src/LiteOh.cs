@@ -123,9 +123,15 @@ namespace Obvirio.Telvivex.DA
                         {
                             // Commit or rollback must finish before callbacks run; InvokeCallbacks
                             // throws while the base transaction is still open.
-                            ambientTransaction.ReleaseBaseTransaction();
-                            ambientTransaction.InvokeCallbacks();
-                            ambientTransaction = null;
+                            try
+                            {
+                                ambientTransaction.ReleaseBaseTransaction();
+                                ambientTransaction.InvokeCallbacks();
+                            }
+                            finally
+                            {
+                                ambientTransaction = null;
+                            }
                         }
                         if (deadlockThisTransaction)
                         {
@@ -220,8 +226,9 @@ namespace Obvirio.Telvivex.DA
 
         public void Vacuum()
         {
-            // Runs through NewCommand, so it needs an ambient transaction like any other command.
-            SQLiteCommand cmd = NewCommand("vacuum");
+            // SQLite refuses to vacuum inside a transaction, so this runs on the bare connection
+            // and not through NewCommand.
+            SQLiteCommand cmd = new SQLiteCommand("vacuum", Connection);
             cmd.ExecuteNonQuery();
         }
 

@@ -80,21 +80,28 @@ namespace Obvirio.Telvivex.DA
         {
             if (BaseTransaction != null)
             {
-                // The checks run in order abort, then commit, then rollback by default.
-                if (mustAbort)
+                try
                 {
-                    BaseTransaction.Rollback();
+                    // The checks run in order abort, then commit, then rollback by default.
+                    if (mustAbort)
+                    {
+                        BaseTransaction.Rollback();
+                    }
+                    else if (mustCommit || preferCommit)
+                    {
+                        BaseTransaction.Commit();
+                    }
+                    else
+                    {
+                        BaseTransaction.Rollback();
+                    }
                 }
-                else if (mustCommit || preferCommit)
+                finally
                 {
-                    BaseTransaction.Commit();
+                    // A failed commit or rollback still releases the transaction.
+                    BaseTransaction.Dispose();
+                    BaseTransaction = null;
                 }
-                else
-                {
-                    BaseTransaction.Rollback();
-                }
-                BaseTransaction.Dispose();
-                BaseTransaction = null;
             }
         }
 

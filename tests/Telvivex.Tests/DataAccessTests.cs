@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Data.SQLite;
 using Obvirio.Telvivex.DA;
 using PetaPoco;
 using Xunit;
@@ -91,6 +92,26 @@ namespace Telvivex.Tests
             });
             Assert.IsType<LiteOh.LiteOhException>(nested);
             Assert.Equal("outer", Tx(oh, () => oh.FindSingle(new Source { SourceGuid = guid })).Provider);
+            oh.Connection.Close();
+        }
+
+        [Fact]
+        public void ACommitRefusedWhileTheFileIsReadElsewhereLeavesLaterTransactionsWorking()
+        {
+            var oh = Open(out _);
+            oh.Connection.DefaultTimeout = 1;
+            using (var other = (SQLiteConnection)DAO.OpenDatabase(dir))
+            using (var read = other.BeginTransaction(true))
+            {
+                new SQLiteCommand("select count(*) from Sources", other, read).ExecuteScalar();
+                Assert.ThrowsAny<SQLiteException>(() => Tx(oh, () => oh.Add(new Source { SourceGuid = Guid.NewGuid(), Provider = "lost", SourceBase = "b", Identifier = "i" })));
+            }
+            var guid = Guid.NewGuid();
+            Tx(oh, () => oh.Add(new Source { SourceGuid = guid, Provider = "kept", SourceBase = "b", Identifier = "i" }));
+            Assert.Equal("kept", Tx(oh, () => oh.FindSingle(new Source { SourceGuid = guid })).Provider);
+            Assert.Null(Tx(oh, () => oh.FindSingle(new Source { Provider = "lost" })));
+            // With no transaction open the file can be vacuumed.
+            oh.Vacuum();
             oh.Connection.Close();
         }
 
