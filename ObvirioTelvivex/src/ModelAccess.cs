@@ -781,7 +781,7 @@ SELECT DV.dvItemId AS ID
                     var viUid = evidence.LocalItem.RecordKey;
                     // Evidence stored on the item is used only when it describes this same record
                     // key. A copied item carries someone else's evidence and is ignored.
-                    if (viUid.SequenceEqual(recordKey)) {
+                    if (recordKey != null && viUid.SequenceEqual(recordKey)) {
                         Log.Verbose("Using evidence, sources: {0}",
                             string.Join(", ", evidence.RemoteItems.Select(ri => "" + ri.SourceGuid).ToArray()));
                         try {

@@ -374,17 +374,16 @@ namespace Obvirio.Telvivex.UI
                 // and the selections may have changed in subsequent invocations.
                 using (var folder = ((Folder)explorer.CurrentFolder).Transient())
                 {
-                    // The flag is set before the transaction, so if creating the controller
-                    // throws, later activations never retry and fc stays null.
+                    // The flag is set after the controller is created, so if creating it throws, the
+                    // next activation tries again.
                     if (!initialized)
                     {
-                        initialized = true;
-
                         AtxP.AtomicTx(initController =
                             (atx) =>
                             {
                                 fc = ControllerManager.EnsureFolderController(atx, folder.RCW);
                             });
+                        initialized = true;
 
                         // The extracted layout is discarded; only the Reset that follows has an
                         // effect.

@@ -682,6 +682,10 @@ namespace Obvirio.Telvivex.UI
                 }
 
                 this.Controls.AddRange(controls.ToArray());
+                if (!enable)
+                {
+                    this.EnableForm(false);
+                }
                 this.suppressChanges = false;
             }
             finally
