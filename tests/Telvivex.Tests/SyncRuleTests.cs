@@ -96,12 +96,12 @@ namespace Telvivex.Tests
         {
             Func<string, string> rule = repeat => "<recurrence><rule><repeat>" + repeat.Replace('\'', '"') + "</repeat><repeatForever>FALSE</repeatForever></rule></recurrence>";
             var parser = new RecurrenceParser();
-            foreach (var repeat in new[] { "<yearlyByDay weekday='TRUE' weekdayOfMonth='second' month='3' yearFrequency='1' />",
-                "<monthlyByDay weekend_day='TRUE' weekdayOfMonth='third' monthFrequency='1' />" })
+            foreach (var (repeat, instance) in new[] { ("<yearlyByDay weekday='TRUE' weekdayOfMonth='second' month='3' yearFrequency='1' />", 2),
+                ("<monthlyByDay weekend_day='TRUE' weekdayOfMonth='third' monthFrequency='1' />", 3) })
             {
                 var item = Appointment();
                 Assert.True(parser.ParseRecurrenceIntoPattern(rule(repeat), item.GetRecurrencePattern()));
-                Assert.Equal(repeat.Contains("second") ? 2 : 3, item.GetRecurrencePattern().Instance);
+                Assert.Equal(instance, item.GetRecurrencePattern().Instance);
             }
             // Day 31 of each month on an appointment in February starts on February's last day.
             var monthly = Appointment();

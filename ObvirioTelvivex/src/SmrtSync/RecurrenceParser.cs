@@ -208,7 +208,8 @@ namespace Obvirio.Telvivex.SmrtSync
                     // Moves the start date within its month so it falls on the rule's day. For
                     // example, a start on the 10th with day="3" gives AddDays(-7), landing on the
                     // 3rd. A day past the month's end, such as 31 in February, lands on its last day.
-                    rPattern.PatternStartDate = rPattern.PatternStartDate.AddDays(Math.Min(byDay, DateTime.DaysInMonth(rPattern.PatternStartDate.Year, rPattern.PatternStartDate.Month)) - rPattern.PatternStartDate.Day);
+                    var start = rPattern.PatternStartDate;
+                    rPattern.PatternStartDate = start.AddDays(Math.Min(byDay, DateTime.DaysInMonth(start.Year, start.Month)) - start.Day);
                 }
 
                 if (FREQ.Equals("YEARLY"))
